@@ -1,0 +1,17 @@
+/*
+ * Holds a player id with two outcome flags for the bribe ledger.
+ */
+using ItsThePolice.Core;
+
+namespace ItsThePolice.Core
+{
+    /// <summary>
+    /// One player's entry in the bribe ledger.
+    /// </summary>
+    public sealed class BribeLedgerRecord
+    {
+        public ulong Player;
+        public bool Used;
+        public bool Failed;
+    }
+}
