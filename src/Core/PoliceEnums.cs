@@ -15,7 +15,8 @@ public enum AtmRobberyCancelReason
     DayChanged = 4,
     Unavailable = 5,
     PuzzleFailed = 6,
-    Held = 7
+    Held = 7,
+    PlayerLeft = Death
 }
 
 public enum AtmRobberyEventType
