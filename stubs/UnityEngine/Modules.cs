@@ -76,10 +76,11 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.Events
 {
+    public delegate void UnityAction();
     public class UnityEvent
     {
-        readonly List<Action> listeners = new List<Action>();
-        public void AddListener(Action call) => listeners.Add(call);
+        readonly List<UnityAction> listeners = new List<UnityAction>();
+        public void AddListener(UnityAction call) => listeners.Add(call);
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToArray()) l(); }
     }
