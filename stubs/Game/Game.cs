@@ -42,20 +42,34 @@ public class NPC : NetworkBehaviour
     NPCState state;
     public NPCState State { get => state; set => state = value; }
     Coroutine _ragdollRoutine;
+    public UnityEngine.AI.NavMeshAgent Agent => GetComponent<UnityEngine.AI.NavMeshAgent>();
+    public Vector3 LastKnockback;
+    public void Initialize(float speed, float acceleration) { if (Agent != null) Agent.speed = speed; state = NPCState.Idle; }
+    public void Warp(Vector3 position) { if (Agent != null) Agent.Warp(position); else transform.position = position; }
+    public void SetDestination(Vector3 target) { if (Agent != null) Agent.SetDestination(target); }
+    public void ServerKnockback(Vector3 force, Vector3 torque) { LastKnockback = force; }
 }
-public class PlayerInteract : NetworkBehaviour { Camera _cam; bool _isLocked; float raycastDistance = 3; LayerMask raycastLayer = -1; float raycastRadius = .1f; void OnInteractEvent(bool pressed) { } }
-public class PlayerController : NetworkBehaviour { }
+public class PlayerInteract : NetworkBehaviour { Camera _cam; bool _isLocked; float raycastDistance = 3; public LayerMask raycastLayer = -1; float raycastRadius = .1f; void OnInteractEvent(bool pressed) { } }
+public class PlayerController : NetworkBehaviour { public bool IsLocked, hasBody = true; public Transform head; }
 public class PlayerCustomization : NetworkBehaviour { }
-public class PlayerOrganData : NetworkBehaviour { }
-public class QuotaGun : NetworkBehaviour { }
-public class GameManager : NetworkBehaviour { static GameManager _instance; public BigNumber currentQuota; }
-public class MoneyManager : NetworkBehaviour { static MoneyManager _instance; }
-public class SaveData { }
-public class SaveManager : MonoBehaviour { static SaveManager _instance; SaveData currentSaveData; }
+public class PlayerOrganData : NetworkBehaviour { public bool leftEye = true, rightEye = true, mouth = true, body = true; public PlayerOrganData organsReference; }
+public class PlayerInventory : NetworkBehaviour { public NetworkBehaviour holdingItem; }
+public class QuotaGun : NetworkBehaviour { public PlayerInventory NetworkHolder; public bool isInPocket; public Transform modelTransform; }
+public enum GameState { BeforeDay, Playing, DuringDay, AfterDay }
+public class GameManager : NetworkBehaviour { static GameManager _instance; public BigNumber currentQuota; public GameState state; public int daysPassed, successfulQuota; }
+public class MoneyManager : NetworkBehaviour
+{
+    static MoneyManager _instance;
+    public static MoneyManager Instance => _instance;
+    public BigNumber balance; public int ticketBalance;
+    public bool TryChangeTicketBalance(int delta) { if (ticketBalance + delta < 0) return false; ticketBalance += delta; return true; }
+}
+public class SaveData { public string saveName = ""; public int seed, daysPassed, successfulQuota; public BigNumber money; public BigNumber GetMoney() => money; }
+public class SaveManager : NetworkBehaviour { static SaveManager _instance; SaveData currentSaveData; public string CurrentSaveName = ""; public int Saves; public void SaveGame() => Saves++; }
 public class CasinoFloor : MonoBehaviour { public int floorIndex; }
 public class DebtBagMachine : NetworkBehaviour { }
-public class ElevatorManager : NetworkBehaviour { static ElevatorManager _instance; }
-public class NPCSpawner : NetworkBehaviour { static NPCSpawner _instance; SyncList<NPC> NPCs = new SyncList<NPC>(); }
+public class ElevatorManager : NetworkBehaviour { static ElevatorManager _instance; public bool isTeleporting; public Transform playerSpawnPosition; }
+public class NPCSpawner : NetworkBehaviour { static NPCSpawner _instance; SyncList<NPC> NPCs = new SyncList<NPC>(); public GameObject npcPrefab; }
 public class NPCController : MonoBehaviour { static NPCController _instance; }
 public class NPCCosmeticSelector : MonoBehaviour { }
 public class NPCEyes : MonoBehaviour { }
@@ -66,14 +80,34 @@ public class ScriptableObjectBase : UnityEngine.Object { }
 public class CosmeticLocalization { }
 public class CosmeticWardrobe : MonoBehaviour { }
 public class CosmeticDataManager : MonoBehaviour { }
-public class CursorManager : MonoBehaviour { }
-public static class InputEvents { public static InputLayer ActiveLayer; }
+public class CursorManager : MonoBehaviour
+{
+    public static CursorManager Instance { get; set; }
+    public bool IsCursorLocked => Cursor.lockState == CursorLockMode.Locked;
+    public bool IsCursorVisible => Cursor.visible;
+    public void LockCursor(bool locked) => Cursor.lockState = locked ? CursorLockMode.Locked : CursorLockMode.None;
+    public void ShowCursor(bool visible) => Cursor.visible = visible;
+}
+public static class InputEvents
+{
+    public static InputLayer ActiveLayer;
+    public static Action<Vector2> OnMoveEvent, OnAimEvent;
+    public static bool IsCrouchPressed, IsEmoteWheelPressed, IsInteractPressed, IsJumpPressed, IsSprintPressed, IsThrowItemPressed, IsUseItemPressed, IsZoomPressed;
+    public static void UpdateCrouch(bool pressed) => IsCrouchPressed = pressed;
+    public static void UpdateEmoteWheel(bool pressed) => IsEmoteWheelPressed = pressed;
+    public static void UpdateInteract(bool pressed) => IsInteractPressed = pressed;
+    public static void UpdateJump(bool pressed) => IsJumpPressed = pressed;
+    public static void UpdateSprint(bool pressed) => IsSprintPressed = pressed;
+    public static void UpdateThrowItem(bool pressed) => IsThrowItemPressed = pressed;
+    public static void UpdateUseItem(bool pressed) => IsUseItemPressed = pressed;
+    public static void UpdateZoom(bool pressed) => IsZoomPressed = pressed;
+}
 public class UICursorSimple : MonoBehaviour { }
-public class InteractableBase : NetworkBehaviour { }
+public class InteractableBase : NetworkBehaviour { public bool HoldInteract, IsInteractable = true, MeetRequirements = true; public string InteractableName = "", TooltipMessage = ""; }
 public class InteractableEventTrigger : InteractableBase { }
 public class MerchantBuyButton : InteractableBase { }
 public class MerchantBuyZone : MonoBehaviour { }
-public class GachaSphere : InteractableBase { }
+public class GachaSphere : InteractableBase { public int CosmeticId; public bool isInPocket, IsInteractable = true; public PlayerInventory NetworkHolder; public bool GetIsBeingHeld() => NetworkHolder != null; public void SetCosmeticId(int id) => CosmeticId = id; }
 public class ItemStamp : MonoBehaviour { }
 public class ItemStampManager : MonoBehaviour { static ItemStampManager _instance; }
 public class EscapeMenu : MonoBehaviour { bool _isOpen; }

@@ -108,6 +108,7 @@ namespace UnityEngine
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public int sortingOrder { get; set; }
+        public uint renderingLayerMask { get; set; } = 1;
         public Bounds bounds { get { var f = GetComponent<MeshFilter>(); var m = f != null ? f.sharedMesh : (this as SkinnedMeshRenderer)?.sharedMesh; if (m == null) return new Bounds(transform.position, Vector3.zero); var b = m.bounds; var w = new Bounds(transform.TransformPoint(b.center), Vector3.zero); foreach (var sx in new[] { -1, 1 }) foreach (var sy in new[] { -1, 1 }) foreach (var sz in new[] { -1, 1 }) w.Encapsulate(transform.TransformPoint(b.center + Vector3.Scale(b.extents, new Vector3(sx, sy, sz)))); return w; } }
         public Bounds localBounds => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? default;
     }
@@ -122,6 +123,7 @@ namespace UnityEngine
         public Vector3 GetPosition(int index) => points[index];
         public float startWidth { get; set; } public float endWidth { get; set; } public bool useWorldSpace { get; set; } = true;
         public Color startColor { get; set; } public Color endColor { get; set; }
+        public int numCapVertices { get; set; } public int numCornerVertices { get; set; }
     }
 
     public class Light : Behaviour { public LightType type { get; set; } public Color color { get; set; } public float intensity { get; set; } public float range { get; set; } public float spotAngle { get; set; } }
@@ -175,7 +177,14 @@ namespace UnityEngine
     }
     public class CapsuleCollider : Collider { public float radius { get; set; } = .5f; public float height { get; set; } = 2; public Vector3 center { get; set; } public override Bounds bounds => new Bounds(transform.TransformPoint(center), new Vector3(radius * 2, height, radius * 2)); }
     public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
-    public class Rigidbody : Component { public bool isKinematic { get; set; } public bool detectCollisions { get; set; } = true; public bool useGravity { get; set; } = true; public Vector3 velocity { get; set; } }
+    public class Rigidbody : Component
+    {
+        bool sleeping;
+        public bool isKinematic { get; set; } public bool detectCollisions { get; set; } = true; public bool useGravity { get; set; } = true;
+        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; } public Vector3 linearVelocity { get; set; } public Vector3 angularVelocity { get; set; }
+        public void Sleep() { sleeping = true; linearVelocity = angularVelocity = Vector3.zero; }
+        public bool IsSleeping() => sleeping;
+    }
 
     public struct RaycastHit
     {

@@ -138,6 +138,7 @@ namespace Mirror
         static uint nextAsset = 1000;
         public uint netId { get; internal set; }
         public uint assetId { get; set; } = nextAsset++;
+        public ulong sceneId { get; set; }
         public bool isServer { get; internal set; }
         public bool isLocalPlayer => ReferenceEquals(NetworkClient.localPlayer, this);
         public NetworkConnectionToClient connectionToClient { get; internal set; }

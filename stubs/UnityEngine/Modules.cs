@@ -20,6 +20,7 @@ namespace UnityEngine
         public Vector2 anchoredPosition { get; set; } public Vector2 sizeDelta { get; set; }
         public Vector2 offsetMin { get; set; } public Vector2 offsetMax { get; set; }
         public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
+        public void GetWorldCorners(Vector3[] corners) { var r = rect; corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin)); corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax)); corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax)); corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin)); }
     }
 
     public sealed class Canvas : Behaviour
@@ -51,7 +52,7 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public Sprite sprite { get; set; } public Type type { get; set; } public FillMethod fillMethod { get; set; } public float fillAmount { get; set; } = 1;
+        public Sprite sprite { get; set; } public Type type { get; set; } public FillMethod fillMethod { get; set; } public int fillOrigin { get; set; } public float fillAmount { get; set; } = 1;
     }
     public class Selectable : Behaviour
     {
@@ -192,5 +193,6 @@ namespace UnityEngine.AI
         public void ResetPath() { hasPath = false; }
         public bool Warp(Vector3 position) { transform.position = position; hasPath = false; return true; }
     }
-    public sealed class NavMeshObstacle : Behaviour { public bool carving { get; set; } }
+    public enum NavMeshObstacleShape { Capsule, Box }
+    public sealed class NavMeshObstacle : Behaviour { public bool carving { get; set; } public bool carveOnlyStationary { get; set; } public NavMeshObstacleShape shape { get; set; } public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; }
 }
