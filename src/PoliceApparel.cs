@@ -190,8 +190,8 @@ namespace ItsThePolice
         /// Odd slots go to the right column and even slots to the left, and each pair steps one row
         /// forward. Slot 3 is in the right column at z 13.57583 - 1.8 = 11.77583.
         /// </summary>
-        public static double Column(int slot) { return (slot & 1) != 0 ? RightColumn : LeftColumn; }
-        public static double Row(int slot) { return BackRow - (slot / 2) * RowSpacing; }
+        public static float Column(int slot) { return (float)((slot & 1) != 0 ? RightColumn : LeftColumn); }
+        public static float Row(int slot) { return (float)(BackRow - (slot / 2) * RowSpacing); }
         /// <summary>
         /// With the full 0.56 radius, slot 7 sits at z 8.17583, so its near edge at 7.61583 just
         /// clears MinimumZ 7.6.

@@ -54,6 +54,12 @@ namespace ChaosNight
     {
         public static bool TryValidateNpcShot(QuotaGun gun, NetworkConnectionToClient connection, NPC npc, Vector3 direction, Vector3 point, ref RaycastHit hit)
             => gun != null && connection != null && npc != null;
+        static readonly HashSet<NPC> panicking = new HashSet<NPC>();
+        public static event Action<NPC> NpcPanicTakingControl;
+        public static bool NpcPanicControls(NPC npc) => npc != null && panicking.Contains(npc);
+        public static bool NpcConfirmedDead(NPC npc) => ChaosNpcCombat.IsCorpse(npc);
+        /// <summary>Stand-in only: the base add-on's own panic takes a civilian over.</summary>
+        public static void TakePanicControl(NPC npc) { if (panicking.Add(npc)) NpcPanicTakingControl?.Invoke(npc); }
     }
 
     /// <summary>The night's civilian combat: corpses keyed by NPC, each with its kill key.</summary>
@@ -63,6 +69,7 @@ namespace ChaosNight
         readonly Dictionary<NPC, string> corpses = new Dictionary<NPC, string>();
         sealed class KillAttempt { internal NetworkConnectionToClient Connection; internal NPC Npc; internal string Key; }
         void Complete(KillAttempt attempt) { attempt.Npc.State = NPC.NPCState.Dead; corpses[attempt.Npc] = attempt.Key; }
+        internal static bool IsCorpse(NPC npc) => npc != null && current != null && current.corpses.ContainsKey(npc);
         /// <summary>Stand-in only: the host kills a civilian during the night as Chaos Night would.</summary>
         public static void Kill(NetworkConnectionToClient connection, NPC npc, string key)
         {

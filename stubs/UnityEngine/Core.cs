@@ -78,7 +78,7 @@ namespace UnityEngine
         public bool CompareTag(string value) => tag == value;
         public static GameObject Find(string name) => All.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         public static GameObject CreatePrimitive(PrimitiveType type) { var g = new GameObject(type.ToString()); g.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() }; g.AddComponent<MeshRenderer>(); g.AddComponent<BoxCollider>(); return g; }
-        static Component Attach(Type type, GameObject owner) { var c = (Component)Activator.CreateInstance(type, true); c.owner = owner; c.name = owner.name; owner.components.Add(c); return c; }
+        static Component Attach(Type type, GameObject owner) { var c = (Component)Activator.CreateInstance(type, true); c.owner = owner; c.name = owner.name; owner.components.Add(c); if (c is ParticleSystem) Attach(typeof(ParticleSystemRenderer), owner); return c; }
         public Component AddComponent(Type type) { var c = Attach(type, this); if (c is MonoBehaviour mb) { mb.Call("Awake"); if (activeInHierarchy) mb.Call("OnEnable"); } return c; }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public T GetComponent<T>() => transform.GetComponent<T>();
@@ -268,10 +268,24 @@ namespace UnityEngine
         public static float dpi = 96;
     }
 
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
+    }
+    /// <summary>Public fields to JSON and back, through System.Text.Json.</summary>
+    public static class JsonUtility
+    {
+        static System.Text.Json.JsonSerializerOptions Options(bool pretty) => new System.Text.Json.JsonSerializerOptions { IncludeFields = true, WriteIndented = pretty };
+        public static string ToJson(object value, bool prettyPrint = false) => System.Text.Json.JsonSerializer.Serialize(value, value.GetType(), Options(prettyPrint));
+        public static T FromJson<T>(string json) => System.Text.Json.JsonSerializer.Deserialize<T>(json, Options(false));
+    }
     public static class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
+        static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+        public static T Load<T>(string path) where T : Object => Load(path) as T;
+        public static Object Load(string path) => assets.TryGetValue(path, out var asset) ? asset : null;
+        /// <summary>Stand-in only: the game's resource files, added by the host.</summary>
+        public static void Add(string path, Object asset) => assets[path] = asset;
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)Activator.CreateInstance(typeof(T), true);
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => Object.All.Where(type.IsInstanceOfType).ToArray();

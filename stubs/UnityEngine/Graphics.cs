@@ -147,19 +147,54 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public struct MainModule { internal ParticleSystem system; public MinMaxGradient startColor { get => system.color; set => system.color = value; } }
+        public struct MainModule
+        {
+            internal ParticleSystem system;
+            public MinMaxGradient startColor { get => system.color; set => system.color = value; }
+            public bool loop { get; set; }
+            public bool playOnAwake { get; set; }
+            public int maxParticles { get; set; }
+            public MinMaxCurve startLifetime { get; set; }
+            public MinMaxCurve startSpeed { get; set; }
+            public MinMaxCurve startSize { get; set; }
+            public float gravityModifier { get; set; }
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public ParticleSystemStopAction stopAction { get; set; }
+        }
         public struct EmissionModule { public bool enabled { get; set; } }
+        public struct ShapeModule { public bool enabled { get; set; } public ParticleSystemShapeType shapeType { get; set; } public float radius { get; set; } }
+        public struct CollisionModule { public bool enabled { get; set; } }
+        public struct TriggerModule { public bool enabled { get; set; } }
+        public struct SubEmittersModule { public bool enabled { get; set; } }
+        public struct LightsModule { public bool enabled { get; set; } }
+        public struct TrailModule { public bool enabled { get; set; } }
+        public struct MinMaxCurve { public float min, max; public MinMaxCurve(float min, float max) { this.min = min; this.max = max; } }
         public struct MinMaxGradient { public Color color; public MinMaxGradient(Color c) { color = c; } public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c); }
         internal MinMaxGradient color;
-        bool playing;
+        bool playing, paused;
         public MainModule main => new MainModule { system = this };
         public EmissionModule emission => default;
+        public ShapeModule shape => default;
+        public CollisionModule collision => default;
+        public TriggerModule trigger => default;
+        public SubEmittersModule subEmitters => default;
+        public LightsModule lights => default;
+        public TrailModule trails => default;
         public bool isPlaying => playing;
-        public void Play() => playing = true;
-        public void Stop() => playing = false;
+        public bool isPaused => paused;
+        public bool isStopped => !playing && !paused;
+        public void Play(bool withChildren = true) { playing = true; paused = false; }
+        public void Pause(bool withChildren = true) { paused = playing; playing = false; }
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { playing = paused = false; }
         public void Clear() { }
         public void Emit(int count) { }
     }
+    public class ParticleSystemRenderer : Renderer { public ParticleSystemRenderMode renderMode { get; set; } }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public class Collider : Component
     {

@@ -129,6 +129,9 @@ namespace Mirror
             => handlers[NetworkMessages.GetId<T>()] = (conn, reader, channel) => handler(Reader<T>.read(reader));
         public static void UnregisterHandler<T>() where T : struct, NetworkMessage => handlers.Remove(NetworkMessages.GetId<T>());
         public static void Send<T>(T message, int channelId = 0) where T : struct, NetworkMessage { if (connection == null) throw new InvalidOperationException("Not connected."); connection.Send(message, channelId); }
+        static readonly Dictionary<uint, Func<Vector3, uint, GameObject>> spawnHandlers = new Dictionary<uint, Func<Vector3, uint, GameObject>>();
+        static readonly Dictionary<uint, Action<GameObject>> unspawnHandlers = new Dictionary<uint, Action<GameObject>>();
+        public static void RegisterPrefab(GameObject prefab, uint newAssetId) => prefabs[newAssetId] = prefab;
         public static void RegisterPrefab(GameObject prefab) { var id = prefab.GetComponent<NetworkIdentity>(); if (id != null) prefabs[id.assetId] = prefab; }
         public static void UnregisterPrefab(GameObject prefab) { var id = prefab.GetComponent<NetworkIdentity>(); if (id != null) prefabs.Remove(id.assetId); }
     }

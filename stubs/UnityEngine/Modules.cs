@@ -13,6 +13,10 @@ namespace UnityEngine
     public enum VerticalWrapMode { Truncate, Overflow }
     public enum AdditionalCanvasShaderChannels { None = 0 }
 
+    public static class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera camera, Vector3 point) { var p = camera == null ? point : camera.WorldToScreenPoint(point); return new Vector2(p.x, p.y); }
+    }
     public class RectTransform : Transform
     {
         public Vector2 anchorMin { get; set; } public Vector2 anchorMax { get; set; } = Vector2.one;
@@ -47,6 +51,8 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get; set; } public VerticalWrapMode verticalOverflow { get; set; }
         public bool supportRichText { get; set; } = true; public bool resizeTextForBestFit { get; set; }
         public float preferredWidth => text.Length * fontSize * .5f;
+        public float preferredHeight => (text.Split('\n').Length) * fontSize * 1.2f;
+        public int resizeTextMinSize { get; set; } public int resizeTextMaxSize { get; set; }
     }
     public class Image : MaskableGraphic
     {
@@ -134,10 +140,16 @@ namespace UnityEngine.InputSystem.UI
 
 namespace UnityEngine.SceneManagement
 {
+    public struct SceneHandle
+    {
+        int value;
+        public static implicit operator int(SceneHandle handle) => handle.value;
+        public static implicit operator SceneHandle(int value) => new SceneHandle { value = value };
+    }
     public struct Scene
     {
         public string name { get; internal set; }
-        public int handle { get; internal set; }
+        public SceneHandle handle { get; internal set; }
         public bool isLoaded => handle != 0;
         public bool IsValid() => handle != 0;
         public GameObject[] GetRootGameObjects() { var self = this; return Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(g => g.transform.parent == null && g.scene.handle == self.handle).ToArray(); }
@@ -158,6 +170,7 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.AI
 {
+    public enum NavMeshCollectGeometry { RenderMeshes, PhysicsColliders }
     public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
     public struct NavMeshHit { public Vector3 position; public float distance; public bool hit; public int mask; }
     public struct NavMeshQueryFilter { public int agentTypeID { get; set; } public int areaMask { get; set; } }
