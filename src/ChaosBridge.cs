@@ -20,7 +20,7 @@ namespace ItsThePolice
     {
         /// <summary>
         /// Chainloader key of the base plugin. The constructor rejects any version other than
-        /// BaseVersion and any assembly whose lowercase hex SHA-256 differs from BaseHash.
+        /// BaseVersion and any assembly whose lowercase hex SHA-256 differs from the configured hash, BaseHash by default.
         /// </summary>
         internal const string BaseGuid = "co.quasaza.gwyf.chaosnight";
         internal const string BaseVersion = "0.6.4";
@@ -77,7 +77,7 @@ namespace ItsThePolice
             => CombatType == null || AttemptType == null ? null
                 : AccessTools.Method(CombatType, "Complete",
                     new[] { AttemptType });
-        internal ChaosBridge()
+        internal ChaosBridge(string baseHash = BaseHash)
         {
             // The lookup, a non-null instance and the exact version string must all hold before
             // any hashing or reflection is attempted.
@@ -91,7 +91,7 @@ namespace ItsThePolice
             using (var stream = System.IO.File.OpenRead(plugin.GetType().Assembly.Location))
             {
                 var actual = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
-                if (actual != BaseHash)
+                if (actual != baseHash)
                     throw new InvalidOperationException("The installed Chaos Night 0.6.4 differs from the reviewed dependency.");
             }
             var t = plugin.GetType();

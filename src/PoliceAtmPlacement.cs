@@ -719,7 +719,7 @@ namespace ItsThePolice
         /// Harmony passes the returned Lease through __state to Finalizer; a null lease means
         /// nothing was changed.
         /// </summary>
-        private static void Prefix(NavMeshManager __instance, out Lease __state) { __state = Prepare(__instance); }
+        private static void Prefix(NavMeshManager __instance, out Lease __state) { __state = PrepareLease(__instance); }
         /// <summary>
         /// Runs whether or not the build threw, and returns the exception unchanged, so the restore
         /// never swallows an error.
@@ -740,7 +740,7 @@ namespace ItsThePolice
         private static readonly FieldInfo LeftDoor = AccessTools.Field(typeof(ElevatorManager), "leftDoor");
         private static readonly FieldInfo RightDoor = AccessTools.Field(typeof(ElevatorManager), "rightDoor");
 
-        internal static Lease Prepare(NavMeshManager manager)
+        internal static Lease PrepareLease(NavMeshManager manager)
         {
             Scene scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
             GameManager game = ChaosBridge.Manager;

@@ -9,7 +9,7 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.UI;
 
-public enum CosmeticType { Hat, Headwear, Glasses, Sunglasses, TacticalGoggles, Masks, Mustache, FacialHair, Tie, Clothing, PoliceCap }
+public enum CosmeticType { Hat, Headwear, Hair, Glasses, Sunglasses, TacticalGoggles, Facewear, Masks, Mustache, Beard, FacialHair, Tie, Neckwear, Clothing, PoliceCap }
 public enum CosmeticRarity { Common, Rare, Epic }
 public enum InputLayer { NONE, Game, Gameplay, UI, Popup, PauseMenu }
 
@@ -57,7 +57,7 @@ public class NPC : NetworkBehaviour
 }
 public class PlayerInteract : NetworkBehaviour { Camera _cam; bool _isLocked; float raycastDistance = 3; public LayerMask raycastLayer = -1; float raycastRadius = .1f; void OnInteractEvent(bool pressed) { } }
 public class PlayerController : NetworkBehaviour { public bool IsLocked, hasBody = true; public Transform head; }
-public class PlayerCustomization : NetworkBehaviour { }
+public class PlayerCustomization : NetworkBehaviour { public readonly List<int> Equipped = new List<int>(); public void ApplyCosmetic(int id) => Equipped.Add(id); public void ClearAllCosmetics() => Equipped.Clear(); void UserCode_RpcClearCategory__CosmeticType(CosmeticType type) => Equipped.RemoveAll(id => CosmeticDataManager.GetCosmeticById(id)?.cosmeticType == type); }
 public class PlayerOrgans : NetworkBehaviour { }
 public class PlayerProfile : NetworkBehaviour { public ulong steamId; public string playerName = ""; }
 public class PlayerOrganData { public bool leftEye = true, rightEye = true, mouth = true, body = true; public PlayerOrgans organsReference; }
@@ -234,7 +234,7 @@ public class ItemStampManager : MonoBehaviour
     public void MarkInstancePurchased(GameObject instance) => Purchased.Add(instance);
 }
 public class EscapeMenu : MonoBehaviour { bool _isOpen; }
-public class CustomNetworkManager : NetworkManager { }
+public class CustomNetworkManager : NetworkManager { public override void OnClientConnect() => base.OnClientConnect(); }
 public class SliderSettingItem { public float min, max = 1, value = 1; }
 public class SoundSettings : ScriptableObject { public SliderSettingItem masterVol = new SliderSettingItem(), musicVol = new SliderSettingItem(), sFXVol = new SliderSettingItem(); }
 

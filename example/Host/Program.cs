@@ -1,0 +1,98 @@
+// Example host: does BepInEx's and the game's part on the stand-ins. It writes the stand-ins'
+// hashes into the plug-in's config, registers the Chaos Night stand-in in the chainloader, loads
+// PolicePlugin (Awake), then runs frames and plays the game's part from typed commands.
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using ItsThePolice;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+static class Program
+{
+    static string Hash(Type type) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(type.Assembly.Location))).ToLowerInvariant();
+
+    static T Add<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
+
+    static void Main()
+    {
+        string root = Path.Combine(Environment.CurrentDirectory, "host-run");
+        Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
+        Application.persistentDataPath = Path.Combine(root, "save");
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, PolicePlugin.Guid + ".cfg"),
+            "[Host]\nNativeGameHash = " + Hash(typeof(NPC)) + "\nChaosNightHash = " + Hash(typeof(ChaosNight.Plugin)) + "\n");
+        ManualLogSource.Logged += (level, source, text) => Console.WriteLine($"[{level}:{source}] {text}");
+
+        // The game's world: managers, a sound settings asset and the host's own player.
+        var sound = ScriptableObject.CreateInstance<SoundSettings>(); Resources.Add("SoundSettings", sound);
+        foreach (var type in new[] { typeof(GameManager), typeof(SaveManager), typeof(NPCSpawner), typeof(NPCController), typeof(OrganManager), typeof(ElevatorManager), typeof(CosmeticsUnlockManager), typeof(CursorManager), typeof(ItemStampManager) })
+            new GameObject(type.Name).AddComponent(type);
+        int[] audited = { 11, 68, 128, 203, 175, 183, 67 }; CosmeticType[] auditedTypes = { CosmeticType.Hat, CosmeticType.Glasses, CosmeticType.FacialHair, CosmeticType.Clothing, CosmeticType.Headwear, CosmeticType.Masks, CosmeticType.Tie };
+        foreach (var (type, id) in Enum.GetValues<CosmeticType>().Select(type => (type, Array.IndexOf(auditedTypes, type) >= 0 ? audited[Array.IndexOf(auditedTypes, type)] : 300 + (int)type))
+            .Concat(new[] { (CosmeticType.Facewear, 86), (CosmeticType.Clothing, 210) }))
+        {
+            var data = ScriptableObject.CreateInstance<CosmeticData>(); var model = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            data.cosmeticId = id; data.cosmeticType = type; data.cosmeticName = type + " " + id; data.cosmeticModel = model; model.GetComponent<MeshFilter>().sharedMesh.name = id == 86 ? "Unicorn_Horn" : id == 210 ? "NPC_Floor1_Shirt_8" : "Cosmetic_" + id;
+            if (id == 210) Shirt(model.GetComponent<MeshFilter>().sharedMesh); data.cosmeticMaterial = new Material(Shader.Find("Standard")); CosmeticDataManager.Catalog.Add(data);
+        }
+        var npcAsset = new GameObject("npc dynamic"); Resources.Add("npc dynamic", npcAsset);
+        foreach (var mesh in new[] { "Beret_1", "CasinoBoss_Hair", "Cowboy_1", "Cowboy_2", "Glasses_Fancy", "Hairstyle_9", "Jewelry_2", "Jewelry_9", "Monocle_1", "Mustache_1", "Mustache_5", "NPC_Floor3_Glasses", "NPC_SketchyGuy_Hair", "SecurityHat", "TopHat_1", "beard_6" })
+        {
+            var part = GameObject.CreatePrimitive(PrimitiveType.Cube); part.transform.SetParent(npcAsset.transform, false); part.GetComponent<MeshFilter>().sharedMesh.name = mesh;
+            part.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("01_GWYF/GlobalShader")) { name = mesh == "Jewelry_9" ? "Moving_Lights_Neon_2_M" : mesh == "Jewelry_2" ? "Moving_Lights_Neon_1_M" : mesh + "_M" };
+            var material = part.GetComponent<MeshRenderer>().sharedMaterial; material.SetFloat("_MovingLights", 0); material.SetColor("_EmissionColor", Color.black); material.SetFloat("_EmissionIntensity", 0); material.SetTexture("_EmissionMap", null);
+        }
+        var money = Add<MoneyManager>("MoneyManager"); money.balance = 5000; money.ticketBalance = 100;
+        NetworkServer.StartHost();
+        var player = new GameObject("Player", typeof(NetworkIdentity), typeof(PlayerProfile), typeof(PlayerController), typeof(PlayerInteract), typeof(PlayerOrgans), typeof(PlayerInventory));
+        player.GetComponent<PlayerProfile>().steamId = 76561198000000001; player.GetComponent<PlayerProfile>().playerName = "Host";
+        NetworkServer.Spawn(player, NetworkServer.localConnection); NetworkServer.localConnection.identity = player.GetComponent<NetworkIdentity>();
+
+        // BepInEx's part: the base add-on first, then this plug-in.
+        var chaos = Add<ChaosNight.Plugin>("Chaos Night"); Chainloader.PluginInfos[chaos.Info.Metadata.GUID] = chaos.Info;
+        var police = Add<PolicePlugin>("It's the police!"); Chainloader.PluginInfos[PolicePlugin.Guid] = police.Info;
+        Report(police, money);
+
+        Console.WriteLine("Commands: wait <seconds> | hold <key> | release <key> | money | quit");
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) continue;
+            switch (words[0])
+            {
+                case "wait": for (int i = 0, n = (int)(float.Parse(words[1]) * 10); i < n; i++) PlayerLoop.Frame(.1f); break;
+                case "hold": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); break;
+                case "release": Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); break;
+                case "money": break;
+                case "quit": return;
+                default: Console.WriteLine("Unknown command: " + words[0]); continue;
+            }
+            Report(police, money);
+        }
+    }
+
+    // Blank shirt art in the shape the audit expects: a 2 x 59 strip (118 vertices, 168 triangles) inside the body UV window.
+    static void Shirt(Mesh mesh)
+    {
+        var v = Enumerable.Range(0, 118).Select(i => new Vector3(i / 2 * .01f - .3f, i % 2 * .5f, 0)).ToArray();
+        var t = Enumerable.Range(0, 116).SelectMany(i => i % 2 == 0 ? new[] { i, i + 1, i + 2 } : new[] { i + 1, i, i + 2 }).ToList();
+        t.AddRange(t.Take(156).ToList().AsEnumerable().Reverse().Take(156));
+        mesh.vertices = v; mesh.normals = v.Select(_ => Vector3.back).ToArray(); mesh.uv = v.Select(_ => new Vector2(.75f, .075f)).ToArray(); mesh.triangles = t.ToArray(); mesh.RecalculateBounds();
+    }
+
+    static void Report(PolicePlugin police, MoneyManager money)
+    {
+        Console.WriteLine($"  money {money.balance}, tickets {money.ticketBalance}");
+        foreach (var text in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Where(t => t.isActiveAndEnabled && t.text.Length > 0))
+            Console.WriteLine("  HUD: " + text.text.Replace('\n', ' '));
+        foreach (var file in Directory.EnumerateFiles(Path.Combine(Environment.CurrentDirectory, "host-run"), "*", SearchOption.AllDirectories))
+            Console.WriteLine("  file: " + Path.GetRelativePath(Environment.CurrentDirectory, file));
+    }
+}
