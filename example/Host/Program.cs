@@ -59,7 +59,8 @@ static class Program
         var police = Add<PolicePlugin>("It's the police!"); Chainloader.PluginInfos[PolicePlugin.Guid] = police.Info;
         Report(police, money);
 
-        Console.WriteLine("Commands: wait <seconds> | hold <key> | release <key> | money | quit");
+        Console.WriteLine("Commands: wait <seconds> | hold <key> | release <key> | day | kill | money | quit");
+        int civilians = 0;
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -70,6 +71,10 @@ static class Program
                 case "wait": for (int i = 0, n = (int)(float.Parse(words[1]) * 10); i < n; i++) PlayerLoop.Frame(.1f); break;
                 case "hold": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); break;
                 case "release": Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); break;
+                case "day": chaos.DayActive = true; chaos.Players[NetworkServer.localConnection] = player.GetComponent<PlayerProfile>().steamId; Console.WriteLine("  casino day started"); break;
+                case "kill":
+                    var civilian = new GameObject("Civilian " + ++civilians, typeof(NetworkIdentity), typeof(UnityEngine.AI.NavMeshAgent), typeof(NPC)); NetworkServer.Spawn(civilian);
+                    typeof(ChaosNight.Plugin).Assembly.GetType("ChaosNight.ChaosNpcCombat").GetMethod("Kill").Invoke(null, new object[] { NetworkServer.localConnection, civilian.GetComponent<NPC>(), "civilian-" + civilians }); Console.WriteLine("  civilian killed by Host"); break;
                 case "money": break;
                 case "quit": return;
                 default: Console.WriteLine("Unknown command: " + words[0]); continue;

@@ -68,6 +68,7 @@ namespace ChaosNight
         static ChaosNpcCombat current;
         readonly Dictionary<NPC, string> corpses = new Dictionary<NPC, string>();
         sealed class KillAttempt { internal NetworkConnectionToClient Connection; internal NPC Npc; internal string Key; }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void Complete(KillAttempt attempt) { attempt.Npc.State = NPC.NPCState.Dead; corpses[attempt.Npc] = attempt.Key; }
         internal static bool IsCorpse(NPC npc) => npc != null && current != null && current.corpses.ContainsKey(npc);
         /// <summary>Stand-in only: the host kills a civilian during the night as Chaos Night would.</summary>
