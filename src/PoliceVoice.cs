@@ -16,19 +16,20 @@ namespace ItsThePolice
     {
         private static string directory;
         private static float volume;
-        private static readonly Dictionary<string, float[]> pcm = new Dictionary<string, float[]>();
-        private static readonly Dictionary<string, int[]> formats = new Dictionary<string, int[]>();
+        private static readonly Dictionary<string, Line> lines = new Dictionary<string, Line>();
         private static readonly Dictionary<string, PoliceAudioSound> sounds = new Dictionary<string, PoliceAudioSound>();
         private static readonly Dictionary<NPC, PoliceAudioPlayer> players = new Dictionary<NPC, PoliceAudioPlayer>();
 
+        /// <summary>Generated lines are mono at PoliceAudioPcm.Rate; recorded ones keep their own format.</summary>
+        private sealed class Line { internal float[] Samples; internal int Channels = 1, Rate = PoliceAudioPcm.Rate; }
+
         internal static void Configure(string folder, float relative, Action<string> log)
         {
-            directory = folder; volume = relative;
+            directory = folder; volume = relative; lines.Clear();
             int recorded = 0;
-            pcm.Clear(); formats.Clear();
             for (int i = 0; i < PoliceSpeech.PhraseCount + PoliceSpeech.RadioPhraseCount; i++)
-            { string key = i < PoliceSpeech.PhraseCount ? "taunt" + i : "radio" + (i - PoliceSpeech.PhraseCount); Samples(key, out _, out _); if (formats.ContainsKey(key)) recorded++; }
-            if (recorded > 0 && log != null) log("Police voice: " + recorded + " recorded line(s) loaded.");
+                if (File.Exists(WavePath(i < PoliceSpeech.PhraseCount ? "taunt" + i : "radio" + (i - PoliceSpeech.PhraseCount)))) recorded++;
+            if (recorded > 0 && log != null) log("Police voice: " + recorded + " recorded line(s) found.");
         }
         internal static void SetVolume(float relative) { volume = relative; }
         internal static bool TryTaunt(NPC npc, int phrase) { return Play(npc, "taunt" + phrase); }
@@ -38,31 +39,26 @@ namespace ItsThePolice
 
         private static float Seconds(string key)
         {
-            try { float[] samples = Samples(key, out int channels, out int rate); return samples.Length / (float)(channels * rate); }
+            try { Line line = Load(key); return line.Samples.Length / (float)(line.Channels * line.Rate); }
             catch { return 0f; }
         }
 
-        /// <summary>
-        /// Recorded files are kept under formats with their channel count and rate; generated
-        /// lines are mono at PoliceAudioPcm.Rate.
-        /// </summary>
-        private static float[] Samples(string key, out int channels, out int rate)
+        private static string WavePath(string key) { return directory == null ? null : Path.Combine(directory, "voices", key + ".wav"); }
+
+        private static Line Load(string key)
         {
-            channels = 1; rate = PoliceAudioPcm.Rate;
-            if (pcm.TryGetValue(key, out float[] cached))
-            { if (formats.TryGetValue(key, out int[] format)) { channels = format[0]; rate = format[1]; } return cached; }
-            bool radio = key.StartsWith("radio", StringComparison.Ordinal);
-            float[] samples = null;
-            string path = directory == null ? null : Path.Combine(directory, "voices", key + ".wav");
+            if (lines.TryGetValue(key, out Line cached)) return cached;
+            var line = new Line();
+            string path = WavePath(key);
             if (path != null && File.Exists(path))
             {
-                try { samples = ReadWave(File.ReadAllBytes(path), out channels, out rate); formats[key] = new[] { channels, rate }; }
-                catch (Exception error) { Debug.LogWarning("Police voice file skipped: " + error.GetBaseException().Message); channels = 1; rate = PoliceAudioPcm.Rate; }
+                try { line.Samples = ReadWave(File.ReadAllBytes(path), out line.Channels, out line.Rate); }
+                catch (Exception error) { Debug.LogWarning("Police voice file skipped: " + error.GetBaseException().Message); line = new Line(); }
             }
-            if (samples == null) samples = PoliceAudioPcm.Mumble(int.Parse(key.Substring(5)), radio);
-            if (radio) PoliceAudioPcm.LowPass(samples, rate, 2400, channels);
-            pcm[key] = samples;
-            return samples;
+            bool radio = key.StartsWith("radio", StringComparison.Ordinal);
+            if (line.Samples == null) line.Samples = PoliceAudioPcm.Mumble(int.Parse(key.Substring(5)), radio);
+            if (radio) PoliceAudioPcm.LowPass(line.Samples, line.Rate, 2400, line.Channels);
+            return lines[key] = line;
         }
 
         /// <summary>Reads 16-bit PCM mono or stereo from a RIFF WAVE file.</summary>
@@ -94,8 +90,8 @@ namespace ItsThePolice
             {
                 if (!sounds.TryGetValue(key, out PoliceAudioSound sound))
                 {
-                    float[] samples = Samples(key, out int channels, out int rate);
-                    sound = sounds[key] = PoliceAudioOutput.Create("Police " + key, samples, channels, rate, true, false, 2f, PoliceSpeech.MaximumDistance);
+                    Line line = Load(key);
+                    sound = sounds[key] = PoliceAudioOutput.Create("Police " + key, line.Samples, line.Channels, line.Rate, true, false, 2f, PoliceSpeech.MaximumDistance);
                 }
                 if (!players.TryGetValue(npc, out PoliceAudioPlayer player)) players[npc] = player = new PoliceAudioPlayer();
                 player.Sound = sound; player.Position = Head(npc); player.Volume = Gain();
@@ -127,7 +123,7 @@ namespace ItsThePolice
         {
             foreach (PoliceAudioPlayer player in players.Values) player.Stop();
             foreach (PoliceAudioSound sound in sounds.Values) sound.Dispose();
-            players.Clear(); sounds.Clear(); pcm.Clear(); formats.Clear();
+            players.Clear(); sounds.Clear(); lines.Clear();
         }
     }
 
@@ -151,11 +147,13 @@ namespace ItsThePolice
             PoliceAudioChange change = policy.Update(allowed && view != null, view?.CorpseScope, local, wanted, confirmedClear, Time.unscaledTime);
             try
             {
+                float music = .6f * PoliceNativeAudio.MusicGain, effects = .8f * PoliceNativeAudio.EffectsGain;
                 if ((change & PoliceAudioChange.Stop) != 0 && chase != null) chase.Stop();
-                if ((change & PoliceAudioChange.Start) != 0) Start(ref chase, "Police chase", chasePcm ?? (chasePcm = PoliceAudioPcm.Chase()), true, .6f * PoliceNativeAudio.MusicGain);
-                if ((change & PoliceAudioChange.Cleared) != 0) Start(ref cleared, "Police clear", clearedPcm ?? (clearedPcm = PoliceAudioPcm.Cleared()), false, .8f * PoliceNativeAudio.EffectsGain);
-                if (chase != null) { chase.Volume = .6f * PoliceNativeAudio.MusicGain; chase.Tick(); }
-                if (cleared != null) { cleared.Volume = .8f * PoliceNativeAudio.EffectsGain; cleared.Tick(); }
+                if ((change & (PoliceAudioChange.Start | PoliceAudioChange.Cleared)) != 0) Prepare();
+                if ((change & PoliceAudioChange.Start) != 0) Start(ref chase, "Police chase", chasePcm, true, music);
+                if ((change & PoliceAudioChange.Cleared) != 0) Start(ref cleared, "Police clear", clearedPcm, false, effects);
+                if (chase != null) { chase.Volume = music; chase.Tick(); }
+                if (cleared != null) { cleared.Volume = effects; cleared.Tick(); }
             }
             catch (Exception error) { Debug.LogWarning("Police wanted audio skipped: " + error.GetBaseException().Message); Dispose(); }
         }

@@ -33,20 +33,21 @@ static class Program
         var sound = ScriptableObject.CreateInstance<SoundSettings>(); Resources.Add("SoundSettings", sound);
         foreach (var type in new[] { typeof(GameManager), typeof(SaveManager), typeof(NPCSpawner), typeof(NPCController), typeof(OrganManager), typeof(ElevatorManager), typeof(CosmeticsUnlockManager), typeof(CursorManager), typeof(ItemStampManager) })
             new GameObject(type.Name).AddComponent(type);
-        int[] audited = { 11, 68, 128, 203, 175, 183, 67 }; CosmeticType[] auditedTypes = { CosmeticType.Hat, CosmeticType.Glasses, CosmeticType.FacialHair, CosmeticType.Clothing, CosmeticType.Headwear, CosmeticType.Masks, CosmeticType.Tie };
-        foreach (var (type, id) in Enum.GetValues<CosmeticType>().Select(type => (type, Array.IndexOf(auditedTypes, type) >= 0 ? audited[Array.IndexOf(auditedTypes, type)] : 300 + (int)type))
+        // The game's cosmetics: the audited ids for their categories, one more per other category, and the two native sources.
+        var audited = new System.Collections.Generic.Dictionary<CosmeticType, int> { [CosmeticType.Hat] = 11, [CosmeticType.Glasses] = 68, [CosmeticType.FacialHair] = 128, [CosmeticType.Clothing] = 203, [CosmeticType.Headwear] = 175, [CosmeticType.Masks] = 183, [CosmeticType.Tie] = 67 };
+        foreach (var (type, id) in Enum.GetValues<CosmeticType>().Select(type => (type, audited.TryGetValue(type, out int id) ? id : 300 + (int)type))
             .Concat(new[] { (CosmeticType.Facewear, 86), (CosmeticType.Clothing, 210) }))
         {
-            var data = ScriptableObject.CreateInstance<CosmeticData>(); var model = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            data.cosmeticId = id; data.cosmeticType = type; data.cosmeticName = type + " " + id; data.cosmeticModel = model; model.GetComponent<MeshFilter>().sharedMesh.name = id == 86 ? "Unicorn_Horn" : id == 210 ? "NPC_Floor1_Shirt_8" : "Cosmetic_" + id;
-            if (id == 210) Shirt(model.GetComponent<MeshFilter>().sharedMesh); data.cosmeticMaterial = new Material(Shader.Find("Standard")); CosmeticDataManager.Catalog.Add(data);
+            var data = ScriptableObject.CreateInstance<CosmeticData>(); var model = GameObject.CreatePrimitive(PrimitiveType.Cube); var mesh = model.GetComponent<MeshFilter>().sharedMesh;
+            data.cosmeticId = id; data.cosmeticType = type; data.cosmeticName = type + " " + id; data.cosmeticModel = model; mesh.name = id == 86 ? "Unicorn_Horn" : id == 210 ? "NPC_Floor1_Shirt_8" : "Cosmetic_" + id;
+            if (id == 210) Shirt(mesh); data.cosmeticMaterial = new Material(Shader.Find("Standard")); CosmeticDataManager.Catalog.Add(data);
         }
         var npcAsset = new GameObject("npc dynamic"); Resources.Add("npc dynamic", npcAsset);
         foreach (var mesh in new[] { "Beret_1", "CasinoBoss_Hair", "Cowboy_1", "Cowboy_2", "Glasses_Fancy", "Hairstyle_9", "Jewelry_2", "Jewelry_9", "Monocle_1", "Mustache_1", "Mustache_5", "NPC_Floor3_Glasses", "NPC_SketchyGuy_Hair", "SecurityHat", "TopHat_1", "beard_6" })
         {
             var part = GameObject.CreatePrimitive(PrimitiveType.Cube); part.transform.SetParent(npcAsset.transform, false); part.GetComponent<MeshFilter>().sharedMesh.name = mesh;
-            part.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("01_GWYF/GlobalShader")) { name = mesh == "Jewelry_9" ? "Moving_Lights_Neon_2_M" : mesh == "Jewelry_2" ? "Moving_Lights_Neon_1_M" : mesh + "_M" };
-            var material = part.GetComponent<MeshRenderer>().sharedMaterial; material.SetFloat("_MovingLights", 0); material.SetColor("_EmissionColor", Color.black); material.SetFloat("_EmissionIntensity", 0); material.SetTexture("_EmissionMap", null);
+            var material = new Material(Shader.Find("01_GWYF/GlobalShader")) { name = mesh == "Jewelry_9" ? "Moving_Lights_Neon_2_M" : mesh == "Jewelry_2" ? "Moving_Lights_Neon_1_M" : mesh + "_M" };
+            part.GetComponent<MeshRenderer>().sharedMaterial = material; material.SetFloat("_MovingLights", 0); material.SetColor("_EmissionColor", Color.black); material.SetFloat("_EmissionIntensity", 0); material.SetTexture("_EmissionMap", null);
         }
         var money = Add<MoneyManager>("MoneyManager"); money.balance = 5000; money.ticketBalance = 100;
         NetworkServer.StartHost();
@@ -57,7 +58,7 @@ static class Program
         // BepInEx's part: the base add-on first, then this plug-in.
         var chaos = Add<ChaosNight.Plugin>("Chaos Night"); Chainloader.PluginInfos[chaos.Info.Metadata.GUID] = chaos.Info;
         var police = Add<PolicePlugin>("It's the police!"); Chainloader.PluginInfos[PolicePlugin.Guid] = police.Info;
-        Report(police, money);
+        Report(root, money);
 
         Console.WriteLine("Commands: wait <seconds> | hold <key> | release <key> | day | kill | money | quit");
         int civilians = 0;
@@ -79,7 +80,7 @@ static class Program
                 case "quit": return;
                 default: Console.WriteLine("Unknown command: " + words[0]); continue;
             }
-            Report(police, money);
+            Report(root, money);
         }
     }
 
@@ -88,16 +89,16 @@ static class Program
     {
         var v = Enumerable.Range(0, 118).Select(i => new Vector3(i / 2 * .01f - .3f, i % 2 * .5f, 0)).ToArray();
         var t = Enumerable.Range(0, 116).SelectMany(i => i % 2 == 0 ? new[] { i, i + 1, i + 2 } : new[] { i + 1, i, i + 2 }).ToList();
-        t.AddRange(t.Take(156).ToList().AsEnumerable().Reverse().Take(156));
+        t.AddRange(t.Take(156).Reverse().ToList());
         mesh.vertices = v; mesh.normals = v.Select(_ => Vector3.back).ToArray(); mesh.uv = v.Select(_ => new Vector2(.75f, .075f)).ToArray(); mesh.triangles = t.ToArray(); mesh.RecalculateBounds();
     }
 
-    static void Report(PolicePlugin police, MoneyManager money)
+    static void Report(string root, MoneyManager money)
     {
         Console.WriteLine($"  money {money.balance}, tickets {money.ticketBalance}");
         foreach (var text in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Where(t => t.isActiveAndEnabled && t.text.Length > 0))
             Console.WriteLine("  HUD: " + text.text.Replace('\n', ' '));
-        foreach (var file in Directory.EnumerateFiles(Path.Combine(Environment.CurrentDirectory, "host-run"), "*", SearchOption.AllDirectories))
+        foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
             Console.WriteLine("  file: " + Path.GetRelativePath(Environment.CurrentDirectory, file));
     }
 }
