@@ -31,7 +31,7 @@ static class Program
 
         // The game's world: managers, a sound settings asset and the host's own player.
         var sound = ScriptableObject.CreateInstance<SoundSettings>(); Resources.Add("SoundSettings", sound);
-        foreach (var type in new[] { typeof(GameManager), typeof(SaveManager), typeof(NPCSpawner), typeof(NPCController), typeof(OrganManager), typeof(ElevatorManager), typeof(CosmeticsUnlockManager), typeof(CursorManager), typeof(ItemStampManager) })
+        foreach (var type in new[] { typeof(GameManager), typeof(SaveManager), typeof(NPCSpawner), typeof(NPCController), typeof(OrganManager), typeof(CosmeticsUnlockManager), typeof(CursorManager), typeof(ItemStampManager) })
             new GameObject(type.Name).AddComponent(type);
         // The game's cosmetics: the audited ids for their categories, one more per other category, and the two native sources.
         var audited = new System.Collections.Generic.Dictionary<CosmeticType, int> { [CosmeticType.Hat] = 11, [CosmeticType.Glasses] = 68, [CosmeticType.FacialHair] = 128, [CosmeticType.Clothing] = 203, [CosmeticType.Headwear] = 175, [CosmeticType.Masks] = 183, [CosmeticType.Tie] = 67 };
@@ -49,11 +49,19 @@ static class Program
             var material = new Material(Shader.Find("01_GWYF/GlobalShader")) { name = mesh == "Jewelry_9" ? "Moving_Lights_Neon_2_M" : mesh == "Jewelry_2" ? "Moving_Lights_Neon_1_M" : mesh + "_M" };
             part.GetComponent<MeshRenderer>().sharedMaterial = material; material.SetFloat("_MovingLights", 0); material.SetColor("_EmissionColor", Color.black); material.SetFloat("_EmissionIntensity", 0); material.SetTexture("_EmissionMap", null);
         }
+        // The ground floor and its elevator: spawn point, door frame with two doors, check collider.
+        var floor = Add<CasinoFloor>("Casino floor 0"); var elevator = Add<ElevatorManager>("Elevator"); elevator.transform.position = new Vector3(0, 0, -10);
+        elevator.playerSpawnPosition = new GameObject("Spawn").transform; elevator.playerSpawnPosition.SetParent(elevator.transform, false);
+        var frame = new GameObject("Door frame").transform; frame.SetParent(elevator.transform, false); frame.localPosition = new Vector3(0, 0, 2);
+        Set(elevator, "leftDoor", new GameObject("Left door").transform); Set(elevator, "rightDoor", new GameObject("Right door").transform);
+        foreach (var door in new[] { "leftDoor", "rightDoor" }) ((Transform)Get(elevator, door)).SetParent(frame, false);
+        Set(elevator, "checkCollider", elevator.gameObject.AddComponent<BoxCollider>()); ((System.Collections.Generic.List<CasinoFloor>)Get(elevator, "allFloors")).Add(floor);
+        var npcPrefab = new GameObject("NPC", typeof(NetworkIdentity), typeof(UnityEngine.AI.NavMeshAgent), typeof(NPC)); var prefabs = new GameObject("Prefabs"); prefabs.SetActive(false); npcPrefab.transform.SetParent(prefabs.transform, false); UnityEngine.Object.FindFirstObjectByType<NPCSpawner>().npcPrefab = npcPrefab;
         var money = Add<MoneyManager>("MoneyManager"); money.balance = 5000; money.ticketBalance = 100;
-        NetworkServer.StartHost();
+        NetworkServer.StartHost(); CursorManager.Instance.LockCursor(true); InputEvents.ActiveLayer = InputLayer.Gameplay;
         var player = new GameObject("Player", typeof(NetworkIdentity), typeof(PlayerProfile), typeof(PlayerController), typeof(PlayerInteract), typeof(PlayerOrgans), typeof(PlayerInventory));
         player.GetComponent<PlayerProfile>().steamId = 76561198000000001; player.GetComponent<PlayerProfile>().playerName = "Host";
-        NetworkServer.Spawn(player, NetworkServer.localConnection); NetworkServer.localConnection.identity = player.GetComponent<NetworkIdentity>();
+        NetworkServer.Spawn(player, NetworkServer.localConnection); NetworkServer.localConnection.identity = NetworkClient.localPlayer = player.GetComponent<NetworkIdentity>();
 
         // BepInEx's part: the base add-on first, then this plug-in.
         var chaos = Add<ChaosNight.Plugin>("Chaos Night"); Chainloader.PluginInfos[chaos.Info.Metadata.GUID] = chaos.Info;
@@ -72,7 +80,7 @@ static class Program
                 case "wait": for (int i = 0, n = (int)(float.Parse(words[1]) * 10); i < n; i++) PlayerLoop.Frame(.1f); break;
                 case "hold": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); break;
                 case "release": Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); break;
-                case "day": chaos.DayActive = true; chaos.Players[NetworkServer.localConnection] = player.GetComponent<PlayerProfile>().steamId; Console.WriteLine("  casino day started"); break;
+                case "day": chaos.DayActive = true; UnityEngine.Object.FindFirstObjectByType<GameManager>().currentQuota = 20000; chaos.BailQuote = "$" + money.balance / 10; chaos.Engine.State.RunId = "run-1"; chaos.Engine.State.Day++; chaos.Players[NetworkServer.localConnection] = player.GetComponent<PlayerProfile>().steamId; Console.WriteLine("  casino day " + chaos.Engine.State.Day + " started"); break;
                 case "kill":
                     var civilian = new GameObject("Civilian " + ++civilians, typeof(NetworkIdentity), typeof(UnityEngine.AI.NavMeshAgent), typeof(NPC)); NetworkServer.Spawn(civilian);
                     typeof(ChaosNight.Plugin).Assembly.GetType("ChaosNight.ChaosNpcCombat").GetMethod("Kill").Invoke(null, new object[] { NetworkServer.localConnection, civilian.GetComponent<NPC>(), "civilian-" + civilians }); Console.WriteLine("  civilian killed by Host"); break;
@@ -93,11 +101,15 @@ static class Program
         mesh.vertices = v; mesh.normals = v.Select(_ => Vector3.back).ToArray(); mesh.uv = v.Select(_ => new Vector2(.75f, .075f)).ToArray(); mesh.triangles = t.ToArray(); mesh.RecalculateBounds();
     }
 
+    static object Get(object target, string field) => target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target);
+    static void Set(object target, string field, object value) => target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
+
+    static string lastHud = "";
     static void Report(string root, MoneyManager money)
     {
         Console.WriteLine($"  money {money.balance}, tickets {money.ticketBalance}");
-        foreach (var text in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Where(t => t.isActiveAndEnabled && t.text.Length > 0))
-            Console.WriteLine("  HUD: " + text.text.Replace('\n', ' '));
+        var hud = string.Join("\n", UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Where(t => t.isActiveAndEnabled && t.text.Length > 0).Select(t => "  HUD: " + t.text.Replace('\n', ' ')));
+        if (hud != lastHud) Console.WriteLine((lastHud = hud).Length > 0 ? hud : "  HUD: (none)");
         foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
             Console.WriteLine("  file: " + Path.GetRelativePath(Environment.CurrentDirectory, file));
     }

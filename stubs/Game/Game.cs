@@ -98,7 +98,7 @@ public class SaveManager : NetworkBehaviour
 }
 public class CasinoFloor : MonoBehaviour { public int floorIndex; }
 public class DebtBagMachine : InteractableBase { public int Deposits; public override void ServerOnInteract(PlayerInteract player) => Deposits++; }
-public class ElevatorManager : NetworkBehaviour { static ElevatorManager _instance; public bool isTeleporting; public Transform playerSpawnPosition; Transform leftDoor, rightDoor; void Awake() => _instance = this; }
+public class ElevatorManager : NetworkBehaviour { static ElevatorManager _instance; public bool isTeleporting; public Transform playerSpawnPosition; Transform leftDoor, rightDoor; Collider checkCollider; List<CasinoFloor> allFloors = new List<CasinoFloor>(); void Awake() => _instance = this; }
 public class NPCSpawner : NetworkBehaviour { static NPCSpawner _instance; SyncList<NPC> NPCs = new SyncList<NPC>(); public GameObject npcPrefab; void Awake() => _instance = this; public void DestroyAllNPCs() { foreach (var npc in NPCs.ToArray()) if (npc != null) NetworkServer.Destroy(npc.gameObject); NPCs.Clear(); } }
 public class NPCSocketAction { public virtual void OnExit(NPC npc, NPCSocket socket) { } }
 public class NPCSocket { public NPCSocketAction Action; public NPC Occupant; public void Release() => Occupant = null; }

@@ -63,7 +63,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
-        public Transform transform { get; }
+        public Transform transform { get; private set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public SceneManagement.Scene scene => transform.root.gameObject.sceneValue;
@@ -79,7 +79,17 @@ namespace UnityEngine
         public static GameObject Find(string name) => All.OfType<GameObject>().FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         public static GameObject CreatePrimitive(PrimitiveType type) { var g = new GameObject(type.ToString()); var mesh = new Mesh { name = type.ToString() }; var v = new Vector3[8]; for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) - .5f, ((i >> 1) & 1) - .5f, ((i >> 2) & 1) - .5f); mesh.vertices = v; mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }; mesh.normals = v.Select(p => p.normalized).ToArray(); mesh.uv = v.Select(p => new Vector2(p.x + .5f, p.y + .5f)).ToArray(); mesh.RecalculateBounds(); g.AddComponent<MeshFilter>().sharedMesh = mesh; g.AddComponent<MeshRenderer>(); g.AddComponent<BoxCollider>(); return g; }
         static Component Attach(Type type, GameObject owner) { var c = (Component)Activator.CreateInstance(type, true); c.owner = owner; c.name = owner.name; owner.components.Add(c); if (c is ParticleSystem) Attach(typeof(ParticleSystemRenderer), owner); return c; }
-        public Component AddComponent(Type type) { var c = Attach(type, this); if (c is MonoBehaviour mb) { mb.Call("Awake"); if (activeInHierarchy) mb.Call("OnEnable"); } return c; }
+        public Component AddComponent(Type type)
+        {
+            // A RectTransform takes the plain Transform's place, as in Unity.
+            if (type == typeof(RectTransform) && !(transform is RectTransform))
+            {
+                var old = transform; var rect = (RectTransform)Attach(type, this); components.Remove(rect); components[0] = rect; transform = rect;
+                rect.localPosition = old.localPosition; rect.localRotation = old.localRotation; rect.localScale = old.localScale; rect.SetParent(old.parent, false); old.SetParent(null, false);
+                foreach (var child in old.children.ToArray()) child.SetParent(rect, false);
+                return rect;
+            }
+            var c = Attach(type, this); if (c is MonoBehaviour mb) { mb.Call("Awake"); if (activeInHierarchy) mb.Call("OnEnable"); } return c; }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public T GetComponent<T>() => transform.GetComponent<T>();
         public Component GetComponent(Type type) => transform.GetComponent(type);
