@@ -51,6 +51,8 @@ namespace ItsThePolice
             var line = new StringBuilder("ATM ROBBERY - ").Append(shown.Status);
             if (shown.Phase == AtmRobberyPhase.Puzzle)
             {
+                line.Append("\nSocket labels:");
+                for (int s = 0; s < shown.SocketLabels.Length; s++) line.Append(' ').Append(s + 1).Append("=wire ").Append(shown.SocketLabels[s] + 1);
                 line.Append("\nWires to sockets:");
                 for (int i = 0; i < shown.ConnectedSockets.Length; i++)
                     line.Append(' ').Append(i + 1).Append("->").Append(shown.ConnectedSockets[i] < 0 ? "?" : (shown.ConnectedSockets[i] + 1).ToString());

@@ -22,6 +22,7 @@ static class Program
     static void Main()
     {
         string root = Path.Combine(Environment.CurrentDirectory, "host-run");
+        if (Directory.Exists(root)) Directory.Delete(root, true);
         Paths.ConfigPath = Path.Combine(root, "BepInEx", "config");
         Application.persistentDataPath = Path.Combine(root, "save");
         Directory.CreateDirectory(Paths.ConfigPath);
@@ -49,6 +50,7 @@ static class Program
             var material = new Material(Shader.Find("01_GWYF/GlobalShader")) { name = mesh == "Jewelry_9" ? "Moving_Lights_Neon_2_M" : mesh == "Jewelry_2" ? "Moving_Lights_Neon_1_M" : mesh + "_M" };
             part.GetComponent<MeshRenderer>().sharedMaterial = material; material.SetFloat("_MovingLights", 0); material.SetColor("_EmissionColor", Color.black); material.SetFloat("_EmissionIntensity", 0); material.SetTexture("_EmissionMap", null);
         }
+        var save = UnityEngine.Object.FindFirstObjectByType<SaveManager>(); save.CurrentSaveName = "slot1"; Set(save, "currentSaveData", new SaveData { saveName = "slot1", money = 5000 }); save.SaveGame();
         // The ground floor and its elevator: spawn point, door frame with two doors, check collider.
         var floor = Add<CasinoFloor>("Casino floor 0"); var elevator = Add<ElevatorManager>("Elevator"); elevator.transform.position = new Vector3(0, 0, -10);
         elevator.playerSpawnPosition = new GameObject("Spawn").transform; elevator.playerSpawnPosition.SetParent(elevator.transform, false);
@@ -57,11 +59,18 @@ static class Program
         foreach (var door in new[] { "leftDoor", "rightDoor" }) ((Transform)Get(elevator, door)).SetParent(frame, false);
         Set(elevator, "checkCollider", elevator.gameObject.AddComponent<BoxCollider>()); ((System.Collections.Generic.List<CasinoFloor>)Get(elevator, "allFloors")).Add(floor);
         var npcPrefab = new GameObject("NPC", typeof(NetworkIdentity), typeof(UnityEngine.AI.NavMeshAgent), typeof(NPC)); var prefabs = new GameObject("Prefabs"); prefabs.SetActive(false); npcPrefab.transform.SetParent(prefabs.transform, false); UnityEngine.Object.FindFirstObjectByType<NPCSpawner>().npcPrefab = npcPrefab;
+        // A native ATM on the ground floor, inside its bank machine, 1.5 m in front of the host.
+        var bank = Add<DebtBagMachine>("Debt bag machine"); bank.transform.SetParent(floor.transform, false);
+        var atm = new GameObject("SM_Prop_ATM_01", typeof(MeshFilter), typeof(MeshCollider)); atm.transform.SetParent(bank.transform, false); atm.transform.position = new Vector3(0, 1, 1.5f);
+        atm.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "SM_Prop_ATM_01" }; atm.GetComponent<MeshCollider>().sharedMesh = new Mesh { name = "SM_Prop_ATM_01_Convex" };
         var money = Add<MoneyManager>("MoneyManager"); money.balance = 5000; money.ticketBalance = 100;
-        NetworkServer.StartHost(); CursorManager.Instance.LockCursor(true); InputEvents.ActiveLayer = InputLayer.Gameplay;
+        NetworkServer.StartHost(); CursorManager.Instance.LockCursor(true); InputEvents.ActiveLayer = InputLayer.Game;
         var player = new GameObject("Player", typeof(NetworkIdentity), typeof(PlayerProfile), typeof(PlayerController), typeof(PlayerInteract), typeof(PlayerOrgans), typeof(PlayerInventory));
+        var head = player.GetComponent<PlayerController>().head = new GameObject("Head").transform; head.SetParent(player.transform, false); head.localPosition = new Vector3(0, 1.1f, 0);
         player.GetComponent<PlayerProfile>().steamId = 76561198000000001; player.GetComponent<PlayerProfile>().playerName = "Host";
-        NetworkServer.Spawn(player, NetworkServer.localConnection); NetworkServer.localConnection.identity = NetworkClient.localPlayer = player.GetComponent<NetworkIdentity>();
+        NetworkServer.Spawn(player, NetworkServer.localConnection);
+        var gun = new GameObject("Quota gun", typeof(NetworkIdentity), typeof(QuotaGun)).GetComponent<QuotaGun>(); NetworkServer.Spawn(gun.gameObject, NetworkServer.localConnection);
+        gun.NetworkHolder = player.GetComponent<PlayerInventory>(); gun.NetworkHolder.holdingItem = gun; NetworkServer.localConnection.identity = NetworkClient.localPlayer = player.GetComponent<NetworkIdentity>();
 
         // BepInEx's part: the base add-on first, then this plug-in.
         var chaos = Add<ChaosNight.Plugin>("Chaos Night"); Chainloader.PluginInfos[chaos.Info.Metadata.GUID] = chaos.Info;
@@ -79,11 +88,22 @@ static class Program
             {
                 case "wait": for (int i = 0, n = (int)(float.Parse(words[1]) * 10); i < n; i++) PlayerLoop.Frame(.1f); break;
                 case "hold": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); break;
+                case "press": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); PlayerLoop.Frame(.1f); Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); PlayerLoop.Frame(.1f); break;
                 case "release": Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); break;
                 case "day": chaos.DayActive = true; UnityEngine.Object.FindFirstObjectByType<GameManager>().currentQuota = 20000; chaos.BailQuote = "$" + money.balance / 10; chaos.Engine.State.RunId = "run-1"; chaos.Engine.State.Day++; chaos.Players[NetworkServer.localConnection] = player.GetComponent<PlayerProfile>().steamId; Console.WriteLine("  casino day " + chaos.Engine.State.Day + " started"); break;
                 case "kill":
                     var civilian = new GameObject("Civilian " + ++civilians, typeof(NetworkIdentity), typeof(UnityEngine.AI.NavMeshAgent), typeof(NPC)); NetworkServer.Spawn(civilian);
                     typeof(ChaosNight.Plugin).Assembly.GetType("ChaosNight.ChaosNpcCombat").GetMethod("Kill").Invoke(null, new object[] { NetworkServer.localConnection, civilian.GetComponent<NPC>(), "civilian-" + civilians }); Console.WriteLine("  civilian killed by Host"); break;
+                case "shoot":
+                    var officer = UnityEngine.Object.FindObjectsByType<NPC>(FindObjectsSortMode.None).FirstOrDefault(npc => npc.name.Contains("Officer") && npc.State != NPC.NPCState.EntityDead);
+                    if (officer == null) { Console.WriteLine("  no officer in sight"); continue; }
+                    var shot = new NetworkWriter(); shot.WriteUInt(officer.netId); shot.WriteVector3((officer.transform.position - player.transform.position).normalized); shot.WriteVector3(officer.transform.position);
+                    typeof(QuotaGun).GetMethod("InvokeUserCode_CmdShootNpc__NPC__Vector3__Vector3", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { gun, new NetworkReader(shot.ToArray()), NetworkServer.localConnection });
+                    Console.WriteLine("  Host shot " + officer.name + ": " + officer.State); break;
+                case "interact":
+                    typeof(PlayerInteract).GetMethod("OnInteractEvent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(player.GetComponent<PlayerInteract>(), new object[] { true });
+                    Console.WriteLine("  Host pressed interact"); break;
+                case "layer": InputEvents.ActiveLayer = Enum.Parse<InputLayer>(words[1]); Console.WriteLine("  input layer " + InputEvents.ActiveLayer); break;
                 case "money": break;
                 case "quit": return;
                 default: Console.WriteLine("Unknown command: " + words[0]); continue;

@@ -53,7 +53,8 @@ public class NPC : NetworkBehaviour
     public void Initialize(float speed, float acceleration) { if (Agent != null) Agent.speed = speed; state = NPCState.Idle; }
     public void Warp(Vector3 position) { if (Agent != null) Agent.Warp(position); else transform.position = position; }
     public void SetDestination(Vector3 target) { if (Agent != null) Agent.SetDestination(target); }
-    public void ServerKnockback(Vector3 force, Vector3 torque) { LastKnockback = force; }
+    /// <summary>Stand-in: a gun's knockback fells the NPC.</summary>
+    public void ServerKnockback(Vector3 force, Vector3 torque) { LastKnockback = force; State = NPCState.EntityDead; }
 }
 public class PlayerInteract : NetworkBehaviour { Camera _cam; bool _isLocked; float raycastDistance = 3; public LayerMask raycastLayer = -1; float raycastRadius = .1f; void OnInteractEvent(bool pressed) { } }
 public class PlayerController : NetworkBehaviour { public bool IsLocked, hasBody = true; public Transform head; }
@@ -93,7 +94,7 @@ public class SaveManager : NetworkBehaviour
     static SaveManager _instance; SaveData currentSaveData; public string CurrentSaveName = ""; public int Saves;
     void Awake() => _instance = this;
     string SaveDirectoryPath => Path.Combine(Application.persistentDataPath, "Saves");
-    public void SaveGame() { Saves++; if (currentSaveData != null) SaveGameDataToFile(currentSaveData); }
+    public void SaveGame() { Saves++; if (currentSaveData == null) return; if (MoneyManager.Instance != null) currentSaveData.money = MoneyManager.Instance.balance; SaveGameDataToFile(currentSaveData); }
     void SaveGameDataToFile(SaveData data) { Directory.CreateDirectory(SaveDirectoryPath); File.WriteAllText(Path.Combine(SaveDirectoryPath, data.saveName + ".json"), JsonUtility.ToJson(data, true)); }
 }
 public class CasinoFloor : MonoBehaviour { public int floorIndex; }

@@ -19,7 +19,9 @@ namespace UnityEngine
         int id = ++nextId;
         internal void NewId() { id = ++nextId; All.Add(this); }
         internal bool destroyed;
-        public string name { get; set; } = "";
+        string nameValue = "";
+        /// <summary>A component shares its GameObject's name, as in Unity.</summary>
+        public string name { get => this is Component c && c.owner != null ? c.owner.name : nameValue; set { if (this is Component c && c.owner != null) c.owner.name = value; else nameValue = value; } }
         public HideFlags hideFlags { get; set; }
         public Object() { All.Add(this); }
         public int GetInstanceID() => id;
