@@ -78,7 +78,7 @@ static class Program
         Report(root, money);
 
         Console.WriteLine("Commands: wait <seconds> | hold <key> | release <key> | day | kill | money | quit");
-        int civilians = 0;
+        int civilians = 0; MerchantBuyButton merchant = null; var game = UnityEngine.Object.FindFirstObjectByType<GameManager>();
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -90,7 +90,7 @@ static class Program
                 case "hold": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); break;
                 case "press": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); PlayerLoop.Frame(.1f); Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); PlayerLoop.Frame(.1f); break;
                 case "release": Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); break;
-                case "day": chaos.DayActive = true; UnityEngine.Object.FindFirstObjectByType<GameManager>().currentQuota = 20000; chaos.BailQuote = "$" + money.balance / 10; chaos.Engine.State.RunId = "run-1"; chaos.Engine.State.Day++; chaos.Players[NetworkServer.localConnection] = player.GetComponent<PlayerProfile>().steamId; Console.WriteLine("  casino day " + chaos.Engine.State.Day + " started"); break;
+                case "day": chaos.DayActive = true; game.currentQuota = 20000; game.state = GameState.DuringDay; chaos.BailQuote = "$" + money.balance / 10; chaos.Engine.State.RunId = "run-1"; chaos.Engine.State.Day++; chaos.Players[NetworkServer.localConnection] = player.GetComponent<PlayerProfile>().steamId; Console.WriteLine("  casino day " + chaos.Engine.State.Day + " started"); break;
                 case "kill":
                     var civilian = new GameObject("Civilian " + ++civilians, typeof(NetworkIdentity), typeof(UnityEngine.AI.NavMeshAgent), typeof(NPC)); NetworkServer.Spawn(civilian);
                     typeof(ChaosNight.Plugin).Assembly.GetType("ChaosNight.ChaosNpcCombat").GetMethod("Kill").Invoke(null, new object[] { NetworkServer.localConnection, civilian.GetComponent<NPC>(), "civilian-" + civilians }); Console.WriteLine("  civilian killed by Host"); break;
@@ -104,6 +104,18 @@ static class Program
                     typeof(PlayerInteract).GetMethod("OnInteractEvent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(player.GetComponent<PlayerInteract>(), new object[] { true });
                     Console.WriteLine("  Host pressed interact"); break;
                 case "layer": InputEvents.ActiveLayer = Enum.Parse<InputLayer>(words[1]); Console.WriteLine("  input layer " + InputEvents.ActiveLayer); break;
+                case "home":
+                    UnityEngine.SceneManagement.SceneManager.SetActiveScene("HomeScene", 2); merchant ??= BuildShop(prefabs); ((System.Collections.Generic.HashSet<int>)Get(game, "_scenePlayReady")).Add(NetworkServer.localConnection.connectionId);
+                    player.transform.position = new Vector3(-4.9f, .358f, 14.75f); Console.WriteLine("  the crew is in the house"); break;
+                case "casino": UnityEngine.SceneManagement.SceneManager.SetActiveScene("CasinoScene", 1); player.transform.position = Vector3.zero; Console.WriteLine("  the crew is in the casino"); break;
+                case "buy": // carry the n-th shop capsule to the self checkout and press its buy button
+                    var item = Shop().ElementAtOrDefault(int.Parse(words[1]) - 1); if (merchant == null || item == null) { Console.WriteLine("  no such capsule"); continue; }
+                    item.ServerTeleport(merchant.transform.parent.position + Vector3.up); Interact(merchant, player);
+                    Console.WriteLine("  bought " + Name(item.CosmeticId) + ": " + (CosmeticsUnlockManager.Instance.IsCosmeticUnlocked(item.CosmeticId) ? "unlocked" : "not unlocked " + merchant.TooltipMessage)); break;
+                case "reroll":
+                    var stand = UnityEngine.Object.FindObjectsByType<InteractableEventTrigger>(FindObjectsSortMode.None).FirstOrDefault(t => t.name.StartsWith("Apparel reroll"));
+                    if (stand == null) { Console.WriteLine("  no reroll stand"); continue; }
+                    player.transform.position = stand.transform.position + stand.transform.forward * -1.05f; Interact(stand, player); Console.WriteLine("  pressed the apparel reroll stand"); break;
                 case "money": break;
                 case "quit": return;
                 default: Console.WriteLine("Unknown command: " + words[0]); continue;
@@ -121,6 +133,42 @@ static class Program
         mesh.vertices = v; mesh.normals = v.Select(_ => Vector3.back).ToArray(); mesh.uv = v.Select(_ => new Vector2(.75f, .075f)).ToArray(); mesh.triangles = t.ToArray(); mesh.RecalculateBounds();
     }
 
+    // The house's cosmetic shop: four podiums with their floor stamps and native capsules, the self checkout with its
+    // buy zone, the wardrobe stamp, and the capsule prefab the game registers; all on a flat floor level with the shop's grid.
+    static MerchantBuyButton BuildShop(GameObject prefabs)
+    {
+        var ground = new GameObject("Home floor").AddComponent<BoxCollider>(); ground.center = new Vector3(-5, .258f, 10); ground.size = new Vector3(20, .2f, 20);
+        var shop = new GameObject("SM_CosmeticShop", typeof(NetworkIdentity)).transform; NetworkServer.Spawn(shop.gameObject); var stamps = new GameObject("ItemStamps").transform; stamps.SetParent(shop, false);
+        new GameObject("CosmeticWardrobeStamp").transform.SetParent(shop, false);
+        var checkout = new GameObject("Self_Checkout").transform; checkout.SetParent(shop, false); checkout.localPosition = new Vector3(-5, 0, 3);
+        var zone = new GameObject("Buy zone", typeof(BoxCollider), typeof(MerchantBuyZone)); zone.transform.SetParent(checkout, false); zone.GetComponent<BoxCollider>().isTrigger = true; zone.GetComponent<BoxCollider>().center = Vector3.up;
+        var merchant = new GameObject("Buy button", typeof(NetworkIdentity), typeof(MerchantBuyButton)).GetComponent<MerchantBuyButton>(); merchant.transform.SetParent(checkout, false);
+        Set(merchant, "buyZone", zone.GetComponent<MerchantBuyZone>()); NetworkServer.Spawn(merchant.gameObject);
+        var capsule = new GameObject("CosmeticItemCapsule", typeof(NetworkIdentity), typeof(GachaSphere)); capsule.transform.SetParent(prefabs.transform, false); NetworkClient.RegisterPrefab(capsule);
+        string[] podiums = { "SM_Prop_Front_Desk_01_Pillar_01 (11)", "SM_Prop_Front_Desk_01_Pillar_01 (9)", "SM_Prop_Front_Desk_01_Pillar_01 (12)", "SM_Prop_Front_Desk_01_Pillar_01 (10)" }, floorStamps = { "ItemStamp (13)", "ItemStamp (24)", "ItemStamp (20)", "ItemStamp (16)" };
+        for (int i = 0; i < 4; i++)
+        {
+            var podium = new GameObject(podiums[i], typeof(MeshFilter), typeof(MeshRenderer), typeof(MeshCollider)); podium.transform.SetParent(shop, false);
+            podium.transform.localPosition = new Vector3(i % 2 == 0 ? -6.6f : -3.2f, .708f, 13.6f - i / 2 * 1.8f); podium.transform.localScale = new Vector3(1, .7f, 1);
+            podium.GetComponent<MeshFilter>().sharedMesh = podium.GetComponent<MeshCollider>().sharedMesh = GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh;
+            var stamp = new GameObject(floorStamps[i], typeof(ItemStamp)).GetComponent<ItemStamp>(); stamp.transform.SetParent(stamps, false); stamp.transform.position = podium.transform.position + Vector3.up * .45f;
+            var sphere = UnityEngine.Object.Instantiate(capsule, stamp.transform.position, Quaternion.identity).GetComponent<GachaSphere>(); sphere.SetCosmeticId(new[] { 11, 68, 175, 183 }[i]); NetworkServer.Spawn(sphere.gameObject);
+            UnityEngine.Object.FindFirstObjectByType<ItemStampManager>().Register(sphere.gameObject, stamp);
+        }
+        return merchant;
+    }
+
+    static System.Collections.Generic.IEnumerable<GachaSphere> Shop() => UnityEngine.Object.FindObjectsByType<GachaSphere>(FindObjectsSortMode.None)
+        .Where(sphere => sphere.gameObject.scene.handle == 2).OrderBy(sphere => -sphere.transform.position.z).ThenBy(sphere => sphere.transform.position.x);
+    static string Name(int id) { string name = ""; var step = CosmeticLocalization.FetchName(id, text => name = text); while (step.MoveNext()) { } return name + " (" + id + ")"; }
+
+    // A client's interact command as Mirror delivers it on the server.
+    static void Interact(InteractableBase target, GameObject player)
+    {
+        var command = new NetworkWriter(); command.WriteUInt(player.GetComponent<NetworkIdentity>().netId);
+        typeof(InteractableBase).GetMethod("InvokeUserCode_CmdOnInteract__PlayerInteract", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, new object[] { target, new NetworkReader(command.ToArray()), NetworkServer.localConnection });
+    }
+
     static object Get(object target, string field) => target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(target);
     static void Set(object target, string field, object value) => target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(target, value);
 
@@ -128,7 +176,9 @@ static class Program
     static void Report(string root, MoneyManager money)
     {
         Console.WriteLine($"  money {money.balance}, tickets {money.ticketBalance}");
-        var hud = string.Join("\n", UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Where(t => t.isActiveAndEnabled && t.text.Length > 0).Select(t => "  HUD: " + t.text.Replace('\n', ' ')));
+        var shown = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Where(t => t.isActiveAndEnabled && t.text.Length > 0).Select(t => "  HUD: " + t.text.Replace('\n', ' ')).ToList();
+        if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "HomeScene") shown.Add("  shop: " + string.Join(" | ", Shop().Select((sphere, i) => i + 1 + ". " + Name(sphere.CosmeticId))));
+        var hud = string.Join("\n", shown);
         if (hud != lastHud) Console.WriteLine((lastHud = hud).Length > 0 ? hud : "  HUD: (none)");
         foreach (var file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
             Console.WriteLine("  file: " + Path.GetRelativePath(Environment.CurrentDirectory, file));
