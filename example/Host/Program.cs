@@ -78,6 +78,17 @@ static class Program
         Report(root, money);
 
         Console.WriteLine("Commands: wait <seconds> | hold <key> | release <key> | day | kill | money | quit");
+        // A guest runs the same add-on, whose hello reaches the host every 2 seconds.
+        NetworkConnectionToClient guest = null; float nextHello = 0;
+        var hello = typeof(PolicePlugin).Assembly.GetType("ItsThePolice.PoliceHello");
+        void Frame()
+        {
+            PlayerLoop.Frame(.1f);
+            if (guest == null || Time.unscaledTime < nextHello) return;
+            nextHello = Time.unscaledTime + 2; object message = Activator.CreateInstance(hello);
+            hello.GetField("Version").SetValue(message, PolicePlugin.Version); hello.GetField("BaseVersion").SetValue(message, chaos.Info.Metadata.Version.ToString());
+            typeof(NetworkConnectionToClient).GetMethod("Receive").MakeGenericMethod(hello).Invoke(guest, new[] { message });
+        }
         int civilians = 0; MerchantBuyButton merchant = null; var game = UnityEngine.Object.FindFirstObjectByType<GameManager>();
         string line;
         while ((line = Console.ReadLine()) != null)
@@ -86,9 +97,9 @@ static class Program
             if (words.Length == 0) continue;
             switch (words[0])
             {
-                case "wait": for (int i = 0, n = (int)(float.Parse(words[1]) * 10); i < n; i++) PlayerLoop.Frame(.1f); break;
+                case "wait": for (int i = 0, n = (int)(float.Parse(words[1]) * 10); i < n; i++) Frame(); break;
                 case "hold": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); break;
-                case "press": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); PlayerLoop.Frame(.1f); Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); PlayerLoop.Frame(.1f); break;
+                case "press": Keyboard.current.Set(Enum.Parse<Key>(words[1]), true); Frame(); Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); Frame(); break;
                 case "release": Keyboard.current.Set(Enum.Parse<Key>(words[1]), false); break;
                 case "day": chaos.DayActive = true; game.currentQuota = 20000; game.state = GameState.DuringDay; chaos.BailQuote = "$" + money.balance / 10; chaos.Engine.State.RunId = "run-1"; chaos.Engine.State.Day++; chaos.Players[NetworkServer.localConnection] = player.GetComponent<PlayerProfile>().steamId; Console.WriteLine("  casino day " + chaos.Engine.State.Day + " started"); break;
                 case "kill":
@@ -116,11 +127,18 @@ static class Program
                     var stand = UnityEngine.Object.FindObjectsByType<InteractableEventTrigger>(FindObjectsSortMode.None).FirstOrDefault(t => t.name.StartsWith("Apparel reroll"));
                     if (stand == null) { Console.WriteLine("  no reroll stand"); continue; }
                     player.transform.position = stand.transform.position + stand.transform.forward * -1.05f; Interact(stand, player); Console.WriteLine("  pressed the apparel reroll stand"); break;
+                case "join":
+                    guest = new NetworkConnectionToClient(); NetworkServer.connections[guest.connectionId] = guest;
+                    var visitor = new GameObject("Guest", typeof(NetworkIdentity), typeof(PlayerProfile), typeof(PlayerController), typeof(PlayerInteract), typeof(PlayerOrgans), typeof(PlayerInventory));
+                    visitor.GetComponent<PlayerProfile>().steamId = 76561198000000002; visitor.GetComponent<PlayerProfile>().playerName = "Guest";
+                    NetworkServer.Spawn(visitor, guest); guest.identity = visitor.GetComponent<NetworkIdentity>(); chaos.Players[guest] = 76561198000000002;
+                    ((System.Collections.Generic.HashSet<int>)Get(game, "_scenePlayReady")).Add(guest.connectionId); Console.WriteLine("  Guest joined on connection " + guest.connectionId); break;
                 case "money": break;
                 case "quit": return;
                 default: Console.WriteLine("Unknown command: " + words[0]); continue;
             }
             Report(root, money);
+            if (guest != null) Console.WriteLine("  guest received " + guest.Inbox.Count + " police messages");
         }
     }
 
