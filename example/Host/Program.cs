@@ -77,7 +77,7 @@ static class Program
         var police = Add<PolicePlugin>("It's the police!"); Chainloader.PluginInfos[PolicePlugin.Guid] = police.Info;
         Report(root, money);
 
-        Console.WriteLine("Commands: wait <seconds> | hold <key> | release <key> | day | kill | money | quit");
+        Console.WriteLine("Commands: wait <seconds> | hold/release/press <key> | layer <input layer> | day | kill | shoot | interact | home | casino | buy <n> | reroll | join | money | quit");
         // A guest runs the same add-on, whose hello reaches the host every 2 seconds.
         NetworkConnectionToClient guest = null; float nextHello = 0;
         var hello = typeof(PolicePlugin).Assembly.GetType("ItsThePolice.PoliceHello");
