@@ -42,22 +42,15 @@ namespace ItsThePolice.Tests
             Assert.Contains("HUD: WANTED", Run("wait 5"));
         }
 
-        [Fact]
-        public void HeldF10SurrendersAndQueuesBail()
+        [Theory]
+        [InlineData("F10", "Bail queued: $500", "Surrender accepted")]
+        [InlineData("F11", "Bribe paid $2,000", "money 3,000")]
+        public void HeldExitKeySurrendersOrPaysTheBribe(string key, string result, string shown)
         {
             Pursuit();
-            string seen = Run("layer Gameplay", "hold F10", "wait 2", "release F10", "wait 3");
-            Assert.Contains("Bail queued: $500", seen);
-            Assert.Contains("Surrender accepted", seen);
-        }
-
-        [Fact]
-        public void HeldF11PaysTheBribeOncePerDay()
-        {
-            Pursuit();
-            string seen = Run("layer Gameplay", "hold F11", "wait 2", "release F11", "wait 3");
-            Assert.Contains("Bribe paid $2,000", seen);
-            Assert.Contains("money 3,000", seen);
+            string seen = Run("layer Gameplay", "hold " + key, "wait 2", "release " + key, "wait 3");
+            Assert.Contains(result, seen);
+            Assert.Contains(shown, seen);
         }
 
         [Fact]
