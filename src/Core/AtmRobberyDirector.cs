@@ -299,8 +299,7 @@ namespace ItsThePolice.Core
 
         public bool Cancel(AtmRobberyCancelReason reason, double now)
         {
-            // Only reasons whose values lie between PlayerLeft and PuzzleFailed are accepted from
-            // callers.
+            // Only reasons whose values lie between PlayerLeft and Held are accepted from callers.
             if (dayToken == null || !IsInProgress(state.Phase) || !ValidCancelReason(reason) || !AcceptTime(now)) return false;
             CancelInternal(reason); return true;
         }
@@ -432,6 +431,6 @@ namespace ItsThePolice.Core
         private static bool IsFighting(AtmRobberyPhase phase) { return phase == AtmRobberyPhase.Defense || phase == AtmRobberyPhase.HighHeat; }
         private static bool IsFightingOrAwaiting(AtmRobberyPhase phase) { return IsFighting(phase) || phase == AtmRobberyPhase.AwaitingFirstWave; }
         private static bool IsCashoutPhase(AtmRobberyPhase phase) { return phase == AtmRobberyPhase.HighHeat || phase == AtmRobberyPhase.PaymentReady; }
-        private static bool ValidCancelReason(AtmRobberyCancelReason reason) { return reason >= AtmRobberyCancelReason.PlayerLeft && reason <= AtmRobberyCancelReason.PuzzleFailed; }
+        private static bool ValidCancelReason(AtmRobberyCancelReason reason) { return reason >= AtmRobberyCancelReason.PlayerLeft && reason <= AtmRobberyCancelReason.Held; }
     }
 }

@@ -35,6 +35,14 @@ namespace ItsThePolice.Tests
         }
 
         [Fact]
+        public void HeldFromCallersCancelsTheRobbery()
+        {
+            var director = Started(out _);
+            Assert.True(director.Cancel(AtmRobberyCancelReason.Held, 102));
+            Assert.Equal(AtmRobberyPhase.Cancelled, director.Snapshot(102).Phase);
+        }
+
+        [Fact]
         public void SolvedPuzzleMarksTheAtmUsedAndPreparationRequestsTheFirstWave()
         {
             var director = Started(out var s);
