@@ -189,6 +189,8 @@ namespace ItsThePolice
             if (director.Held) { Hold("The police event limit was reached."); return; }
             // Officers whose NPC has not spawned return early inside MoveAndShoot.
             foreach (var officer in director.GetOfficers()) MoveAndShoot(officer);
+            // A hold or an arrest's bail suspension inside MoveAndShoot ends this pass.
+            if (held || !director.Active) return;
             {
                 List<NPC> active = new List<NPC>();
                 foreach (var officer in director.GetOfficers()) {
