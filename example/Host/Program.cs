@@ -65,10 +65,8 @@ static class Program
         atm.GetComponent<MeshFilter>().sharedMesh = new Mesh { name = "SM_Prop_ATM_01" }; atm.GetComponent<MeshCollider>().sharedMesh = new Mesh { name = "SM_Prop_ATM_01_Convex" };
         var money = Add<MoneyManager>("MoneyManager"); money.balance = 5000; money.ticketBalance = 100;
         NetworkServer.StartHost(); CursorManager.Instance.LockCursor(true); InputEvents.ActiveLayer = InputLayer.Game;
-        var player = new GameObject("Player", typeof(NetworkIdentity), typeof(PlayerProfile), typeof(PlayerController), typeof(PlayerInteract), typeof(PlayerOrgans), typeof(PlayerInventory));
+        var player = Player("Host", 76561198000000001, NetworkServer.localConnection);
         var head = player.GetComponent<PlayerController>().head = new GameObject("Head").transform; head.SetParent(player.transform, false); head.localPosition = new Vector3(0, 1.1f, 0);
-        player.GetComponent<PlayerProfile>().steamId = 76561198000000001; player.GetComponent<PlayerProfile>().playerName = "Host";
-        NetworkServer.Spawn(player, NetworkServer.localConnection);
         var gun = new GameObject("Quota gun", typeof(NetworkIdentity), typeof(QuotaGun)).GetComponent<QuotaGun>(); NetworkServer.Spawn(gun.gameObject, NetworkServer.localConnection);
         gun.NetworkHolder = player.GetComponent<PlayerInventory>(); gun.NetworkHolder.holdingItem = gun; NetworkServer.localConnection.identity = NetworkClient.localPlayer = player.GetComponent<NetworkIdentity>();
 
@@ -77,19 +75,20 @@ static class Program
         var police = Add<PolicePlugin>("It's the police!"); Chainloader.PluginInfos[PolicePlugin.Guid] = police.Info;
         Report(root, money);
 
-        Console.WriteLine("Commands: wait <seconds> | hold/release/press <key> | layer <input layer> | day | kill | shoot | interact | home | casino | buy <n> | reroll | join | money | quit");
+        Console.WriteLine("Commands: wait <seconds> | hold/release/press <key> | layer <input layer> | day | kill | shoot | interact | go <x> <z> | home | casino | buy <n> | reroll | join | money | quit");
         // A guest runs the same add-on, whose hello reaches the host every 2 seconds.
-        NetworkConnectionToClient guest = null; float nextHello = 0;
+        NetworkConnectionToClient guest = null; float nextHello = 0; string lastStatus = null;
         var hello = typeof(PolicePlugin).Assembly.GetType("ItsThePolice.PoliceHello");
         void Frame()
         {
             PlayerLoop.Frame(.1f);
+            var status = (string)Get(Get(police, "Runtime"), "Status"); if (status != lastStatus) Console.WriteLine("  police: " + (lastStatus = status));
             if (guest == null || Time.unscaledTime < nextHello) return;
             nextHello = Time.unscaledTime + 2; object message = Activator.CreateInstance(hello);
             hello.GetField("Version").SetValue(message, PolicePlugin.Version); hello.GetField("BaseVersion").SetValue(message, chaos.Info.Metadata.Version.ToString());
             typeof(NetworkConnectionToClient).GetMethod("Receive").MakeGenericMethod(hello).Invoke(guest, new[] { message });
         }
-        int civilians = 0; MerchantBuyButton merchant = null; var game = UnityEngine.Object.FindFirstObjectByType<GameManager>();
+        int civilians = 0, bails = 0; MerchantBuyButton merchant = null; var game = UnityEngine.Object.FindFirstObjectByType<GameManager>();
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -117,7 +116,8 @@ static class Program
                 case "layer": InputEvents.ActiveLayer = Enum.Parse<InputLayer>(words[1]); Console.WriteLine("  input layer " + InputEvents.ActiveLayer); break;
                 case "home":
                     UnityEngine.SceneManagement.SceneManager.SetActiveScene("HomeScene", 2); merchant ??= BuildShop(prefabs); ((System.Collections.Generic.HashSet<int>)Get(game, "_scenePlayReady")).Add(NetworkServer.localConnection.connectionId);
-                    player.transform.position = new Vector3(-4.9f, .358f, 14.75f); Console.WriteLine("  the crew is in the house"); break;
+                    player.transform.position = new Vector3(-5, .358f, 7); Console.WriteLine("  the crew is in the house"); break;
+                case "go": player.transform.position = new Vector3(float.Parse(words[1]), 0, float.Parse(words[2])); Console.WriteLine("  Host moved to " + player.transform.position); break;
                 case "casino": UnityEngine.SceneManagement.SceneManager.SetActiveScene("CasinoScene", 1); player.transform.position = Vector3.zero; Console.WriteLine("  the crew is in the casino"); break;
                 case "buy": // carry the n-th shop capsule to the self checkout and press its buy button
                     var item = Shop().ElementAtOrDefault(int.Parse(words[1]) - 1); if (merchant == null || item == null) { Console.WriteLine("  no such capsule"); continue; }
@@ -129,17 +129,26 @@ static class Program
                     player.transform.position = stand.transform.position + stand.transform.forward * -1.05f; Interact(stand, player); Console.WriteLine("  pressed the apparel reroll stand"); break;
                 case "join":
                     guest = new NetworkConnectionToClient(); NetworkServer.connections[guest.connectionId] = guest;
-                    var visitor = new GameObject("Guest", typeof(NetworkIdentity), typeof(PlayerProfile), typeof(PlayerController), typeof(PlayerInteract), typeof(PlayerOrgans), typeof(PlayerInventory));
-                    visitor.GetComponent<PlayerProfile>().steamId = 76561198000000002; visitor.GetComponent<PlayerProfile>().playerName = "Guest";
-                    NetworkServer.Spawn(visitor, guest); guest.identity = visitor.GetComponent<NetworkIdentity>(); chaos.Players[guest] = 76561198000000002;
+                    Player("Guest", 76561198000000002, guest); chaos.Players[guest] = 76561198000000002;
                     ((System.Collections.Generic.HashSet<int>)Get(game, "_scenePlayReady")).Add(guest.connectionId); Console.WriteLine("  Guest joined on connection " + guest.connectionId); break;
                 case "money": break;
                 case "quit": return;
                 default: Console.WriteLine("Unknown command: " + words[0]); continue;
             }
             Report(root, money);
+            for (; bails < chaos.Bails.Count; bails++) Console.WriteLine("  Chaos Night bail queued: " + chaos.Bails[bails]);
             if (guest != null) Console.WriteLine("  guest received " + guest.Inbox.Count + " police messages");
         }
+    }
+
+    // A player as the game spawns one: its profile, a body collider that sight rays can hit, and its organ record.
+    static GameObject Player(string name, ulong steamId, NetworkConnectionToClient connection)
+    {
+        var player = new GameObject(name, typeof(NetworkIdentity), typeof(PlayerProfile), typeof(PlayerController), typeof(PlayerInteract), typeof(PlayerOrgans), typeof(PlayerInventory), typeof(CapsuleCollider));
+        player.GetComponent<PlayerProfile>().steamId = steamId; player.GetComponent<PlayerProfile>().playerName = name; player.GetComponent<CapsuleCollider>().center = Vector3.up;
+        NetworkServer.Spawn(player, connection); connection.identity = player.GetComponent<NetworkIdentity>();
+        UnityEngine.Object.FindFirstObjectByType<OrganManager>().OrganData[connection.connectionId] = new PlayerOrganData { organsReference = player.GetComponent<PlayerOrgans>() };
+        return player;
     }
 
     // Blank shirt art in the shape the audit expects: a 2 x 59 strip (118 vertices, 168 triangles) inside the body UV window.
@@ -193,7 +202,9 @@ static class Program
     static string lastHud = "";
     static void Report(string root, MoneyManager money)
     {
-        Console.WriteLine($"  money {money.balance}, tickets {money.ticketBalance}");
+        var body = UnityEngine.Object.FindFirstObjectByType<OrganManager>().OrganData[NetworkServer.localConnection.connectionId];
+        var parts = new[] { body.leftEye ? "left eye" : null, body.rightEye ? "right eye" : null, body.mouth ? "mouth" : null, body.body ? "body" : null }.Where(part => part != null);
+        Console.WriteLine($"  money {money.balance}, tickets {money.ticketBalance}, Host body parts: {(parts.Any() ? string.Join(", ", parts) : "none")}");
         var shown = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).Where(t => t.isActiveAndEnabled && t.text.Length > 0).Select(t => "  HUD: " + t.text.Replace('\n', ' ')).ToList();
         if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "HomeScene") shown.Add("  shop: " + string.Join(" | ", Shop().Select((sphere, i) => i + 1 + ". " + Name(sphere.CosmeticId))));
         var hud = string.Join("\n", shown);

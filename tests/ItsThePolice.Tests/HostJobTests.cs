@@ -66,13 +66,25 @@ namespace ItsThePolice.Tests
         }
 
         [Fact]
+        public void OfficersInSightShootBodyPartsOneByOneThenArrestForBail()
+        {
+            Pursuit();
+            string seen = Run(Enumerable.Repeat("wait .5", 120).ToArray());
+            var states = Regex.Matches(seen, "Host body parts: (.*)").Select(m => m.Groups[1].Value).Distinct().ToList();
+            Assert.True(states.Count >= 3 && states.Last() == "none", seen);
+            Assert.Contains("police: Bail accepted.", seen);
+            Assert.Contains("Chaos Night bail queued: 76561198000000001:1:Arrest", seen);
+        }
+
+        [Fact]
         public void AtmRobberyWiredThroughTheWavesCashesOut()
         {
             string panel = Run("day", "wait 2", "interact", "wait 2");
             var labels = Regex.Matches(panel, @"(\d)=wire (\d)").Select(m => (socket: m.Groups[1].Value, wire: m.Groups[2].Value)).ToList();
             Assert.Equal(3, labels.Count);
             foreach (var (socket, wire) in labels.OrderBy(l => l.wire)) Run("press Digit" + wire, "press Digit" + socket);
-            string seen = Run("wait 47", "press K", "wait 1");
+            // Out of the officers' sight through the defense, back at the ATM only to cash out.
+            string seen = Run("go 0 40", "wait 47", "go 0 0", "press K", "go 0 40", "wait 1");
             Assert.Contains("ATM paid $3,000", seen);
             Assert.Contains("money 8,000", seen);
         }
