@@ -68,7 +68,7 @@ static class Program
         var player = Player("Host", 76561198000000001, NetworkServer.localConnection);
         var head = player.GetComponent<PlayerController>().head = new GameObject("Head").transform; head.SetParent(player.transform, false); head.localPosition = new Vector3(0, 1.1f, 0);
         var gun = new GameObject("Quota gun", typeof(NetworkIdentity), typeof(QuotaGun)).GetComponent<QuotaGun>(); NetworkServer.Spawn(gun.gameObject, NetworkServer.localConnection);
-        gun.NetworkHolder = player.GetComponent<PlayerInventory>(); gun.NetworkHolder.holdingItem = gun; NetworkServer.localConnection.identity = NetworkClient.localPlayer = player.GetComponent<NetworkIdentity>();
+        gun.NetworkHolder = player.GetComponent<PlayerInventory>(); gun.NetworkHolder.holdingItem = gun; NetworkClient.localPlayer = player.GetComponent<NetworkIdentity>();
 
         // BepInEx's part: the base add-on first, then this plug-in.
         var chaos = Add<ChaosNight.Plugin>("Chaos Night"); Chainloader.PluginInfos[chaos.Info.Metadata.GUID] = chaos.Info;
