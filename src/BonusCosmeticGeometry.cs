@@ -241,7 +241,7 @@ namespace ItsThePolice
                     double targetY = centerByY ? baseY + (point.Y - minY) * scale : cy + (point.Y - sourceCy) * scale;
                     if (slot == BonusCosmeticSlot.Hat)
                     {
-                        output[i] = new Point(point.X * scale, targetY, point.Z * localScale);
+                        output[i] = new Point(cx + point.X * scale, targetY, cz + point.Z * localScale);
                     }
                     else if (slot == BonusCosmeticSlot.Facewear)
                     {

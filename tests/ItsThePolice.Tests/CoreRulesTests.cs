@@ -85,5 +85,14 @@ namespace ItsThePolice.Tests
             Assert.False(clock.Due(9, 15));
             Assert.True(clock.Due(9, 10 + CorpseClock.Lifetime));
         }
+
+        [Fact]
+        public void HatSitsOnTheCentreOfItsSlotBox()
+        {
+            var hat = System.Array.Find(BonusCosmeticCatalog.All, entry => entry.Slot == BonusCosmeticSlot.Hat);
+            var fitted = BonusCosmeticGeometry.Fit(BonusCosmeticGeometry.Definition(hat), hat.Slot, 2, 1, -3, .3, .2, .3, false);
+            Assert.InRange(System.Linq.Enumerable.Average(fitted.Vertices, point => point.X), 1.8, 2.2);
+            Assert.InRange(System.Linq.Enumerable.Average(fitted.Vertices, point => point.Z), -3.2, -2.8);
+        }
     }
 }
