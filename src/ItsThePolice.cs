@@ -1025,9 +1025,10 @@ namespace ItsThePolice
                 if (result.WantedVisible && Overlaps(result.Choices, result.Wanted)) {
                     var moved = new Box(result.Choices.X - result.Wanted.Width - 12.0,
                         result.Wanted.Y, result.Wanted.Width, result.Wanted.Height);
-                    if (ClearMoved(moved, blockers, safe, result.Wanted))
+                    if (ClearMoved(moved, blockers, safe, result.Wanted)) {
+                        blockers[blockers.IndexOf(result.Wanted)] = moved;
                         result.Wanted = moved;
-                    else
+                    } else
                         result.ChoicesVisible = false;
                 }
                 if (result.ToastVisible && Overlaps(result.Choices, result.Toast)) {

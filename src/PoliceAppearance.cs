@@ -621,8 +621,8 @@ namespace ItsThePolice
 
         /// <summary>
         /// Tries, in order: the reflected head transform if it lies under the NPC, a child named
-        /// HeadModel, a humanoid Animator's head bone, and then a child named head. The bone lookup
-        /// can itself return null.
+        /// HeadModel, a humanoid Animator's head bone, and then a child named head, which is also
+        /// tried when the bone lookup returns null.
         /// </summary>
         private static Transform FindHead(NPC npc)
         {
@@ -632,7 +632,8 @@ namespace ItsThePolice
             foreach (Transform item in npc.GetComponentsInChildren<Transform>(true))
                 if (item.name.Equals("HeadModel", StringComparison.OrdinalIgnoreCase)) return item;
             Animator animator = npc.GetComponentInChildren<Animator>(true);
-            if (animator != null && animator.isHuman) return animator.GetBoneTransform(HumanBodyBones.Head);
+            Transform bone = animator != null && animator.isHuman ? animator.GetBoneTransform(HumanBodyBones.Head) : null;
+            if (bone != null) return bone;
             foreach (Transform item in npc.GetComponentsInChildren<Transform>(true))
                 if (item.name.Equals("head", StringComparison.OrdinalIgnoreCase)) return item;
             return null;

@@ -1243,7 +1243,8 @@ namespace ItsThePolice {
         /// Tries a normal release first. If a native takeover kept the popup, the saved layer and
         /// cursor state pass to a recovery object that survives scene loads, along with
         /// NativeTakeover so it can wait for the takeover to end. After that the request handler is
-        /// detached and the director, display and placement are shut down.
+        /// detached, the director's day is ended with its police clears run, and the display and
+        /// placement are shut down.
         /// </summary>
         public void Dispose() {
             if (disposed) return;
@@ -1257,7 +1258,7 @@ namespace ItsThePolice {
             }
             disposed = true;
             network.AtmRequested -= OnRequest;
-            director.EndDay(Time.time); world.Dispose(); placement.Dispose(); atms.Clear();
+            director.EndDay(Time.time); ProcessEvents(); world.Dispose(); placement.Dispose(); atms.Clear();
         }
     }
 }

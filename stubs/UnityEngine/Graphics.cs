@@ -36,6 +36,7 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) { pixels = (Color[])colors.Clone(); }
         public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => pixels[y * width + x];
+        public static Texture2D whiteTexture => new Texture2D(4, 4);
         public void Apply() { }
         public void Apply(bool mipmaps, bool noLongerReadable) { }
     }
@@ -269,5 +270,5 @@ namespace UnityEngine
     }
 
     public class Font : Object { public static Font CreateDynamicFontFromOSFont(string name, int size) => new Font { name = name }; }
-    public class Sprite : Object { }
+    public class Sprite : Object { public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite(); }
 }
