@@ -211,6 +211,7 @@ namespace ItsThePolice
             // left; Present writes the clamped hold progress into fillAmount.
             holdTrack = Block(choicesPanel.transform, "Hold progress track", 12, 174, 336, 4, new Color(.16f, .20f, .25f)).rectTransform;
             progressFill = Block(holdTrack, "Hold progress", 0, 0, 336, 4, new Color(.26f, .76f, .66f));
+            progressFill.sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), Vector2.zero);
             progressFill.type = Image.Type.Filled;
             progressFill.fillMethod = Image.FillMethod.Horizontal;
             progressFill.fillOrigin = 0;
