@@ -21,10 +21,6 @@ namespace ItsThePolice
         /// </summary>
         private readonly Dictionary<string, Label> labels = new Dictionary<string, Label>(StringComparer.Ordinal);
         /// <summary>
-        /// A filled Image draws its fill only with a sprite; one white sprite serves every label.
-        /// </summary>
-        private static Sprite fillSprite;
-        /// <summary>
         /// Loaded on the first Present and read by Text(), so it is set before Create builds any
         /// label.
         /// </summary>
@@ -141,7 +137,7 @@ namespace ItsThePolice
             // The fill is a child of the track with the same 354 width, so fillAmount 0 to 1
             // sweeps left to right across the track.
             label.Fill = Block(trackImage.rectTransform, "Host time remaining", 0, 0, 354, 5, new Color(.39f, .78f, .97f));
-            label.Fill.sprite = fillSprite ?? (fillSprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), Vector2.zero));
+            label.Fill.sprite = PoliceHud.FillSprite;
             label.Fill.type = Image.Type.Filled;
             label.Fill.fillMethod = Image.FillMethod.Horizontal;
             label.Fill.fillOrigin = 0;

@@ -40,6 +40,11 @@ namespace ItsThePolice
         private static readonly FieldInfo Transitioning = typeof(GameManager).GetField("_isTransitioning", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
         private static readonly Color Muted = new Color(.75f, .80f, .86f);
         private static readonly Color Gold = new Color(1f, .76f, .34f);
+        /// <summary>
+        /// A filled Image draws its fill only with a sprite; one white sprite serves every fill bar.
+        /// </summary>
+        private static Sprite fillSprite;
+        internal static Sprite FillSprite { get { return fillSprite ?? (fillSprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), Vector2.zero)); } }
         private readonly GameObject root, wantedPanel, choicesPanel, toastPanel;
         private readonly CanvasScaler scaler;
         private readonly Image stripe, alertLeft, alertRight, alertBottom, surrenderAccent, bribeAccent, progressFill;
@@ -211,7 +216,7 @@ namespace ItsThePolice
             // left; Present writes the clamped hold progress into fillAmount.
             holdTrack = Block(choicesPanel.transform, "Hold progress track", 12, 174, 336, 4, new Color(.16f, .20f, .25f)).rectTransform;
             progressFill = Block(holdTrack, "Hold progress", 0, 0, 336, 4, new Color(.26f, .76f, .66f));
-            progressFill.sprite = Sprite.Create(Texture2D.whiteTexture, new Rect(0f, 0f, 4f, 4f), Vector2.zero);
+            progressFill.sprite = FillSprite;
             progressFill.type = Image.Type.Filled;
             progressFill.fillMethod = Image.FillMethod.Horizontal;
             progressFill.fillOrigin = 0;
