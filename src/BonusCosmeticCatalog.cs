@@ -8,7 +8,6 @@
  * index, and All hands out a copy so callers cannot reorder the shared table.
  */
 using System;
-using UnityEngine;
 
 namespace ItsThePolice
 {

@@ -10,12 +10,9 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using Mirror;
-using Newtonsoft.Json;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace ItsThePolice
 {

@@ -8,7 +8,6 @@
  */
 using System;
 using System.Reflection;
-using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using Mirror;

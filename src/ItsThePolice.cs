@@ -9,31 +9,17 @@
  * PoliceCommandScope to tie each gun command to the connection that sent it.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Reflection;
-using System.Reflection.Emit;
 using System.Text;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;
-using UnityEngine.AI;
-using BepInEx;
 using ChaosNight;
 using ItsThePolice.Core;
 using Newtonsoft.Json;
-using Cosmos;
-using GameLogic;
-using GameLogic.Items;
-using GameLogicEntities.MarbleArenaV2;
 using System.Globalization;
-using System.Linq;
-using TMPro;
-using UI.MarbleV2;
-using UnityEngine.UI;
-using NetworkSounds = GameLogic.NetworkSoundManager;
 
 namespace ItsThePolice
 {

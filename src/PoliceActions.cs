@@ -3,15 +3,8 @@
  * and direction, a state message carrying a string payload, a cosmetic purchase, and a surrender
  * or bribe receipt. Every message carries a session string and a sequence number.
  */
-using BepInEx;
-using BepInEx.Logging;
-using ChaosNight;
-using FMODUnity;
 using Mirror;
-using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace ItsThePolice;
 

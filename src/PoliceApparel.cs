@@ -11,14 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using BepInEx;
-using FMODUnity;
-using HarmonyLib;
-using Mirror;
-using TMPro;
 using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace ItsThePolice
 {

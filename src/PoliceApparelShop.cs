@@ -13,9 +13,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
-using FMODUnity;
 using HarmonyLib;
 using Mirror;
 using Newtonsoft.Json;
@@ -23,7 +21,6 @@ using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace ItsThePolice
 {

@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using ItsThePolice.Core;
@@ -17,8 +16,6 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
-using System.Security.Cryptography;
-using ChaosNight;
 
 namespace ItsThePolice
 {

@@ -11,7 +11,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;

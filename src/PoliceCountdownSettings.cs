@@ -3,15 +3,7 @@
  * a one-time upgrade. When the compatibility marker is below version 1, a stored value of exactly
  * 5 becomes 8, and every other value is left as it is.
  */
-using System;
 using BepInEx.Configuration;
-using HarmonyLib;
-using Mirror;
-using UnityEngine;
-using Vector3 = UnityEngine.Vector3;
-
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 namespace ItsThePolice
 {

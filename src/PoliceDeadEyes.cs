@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
-using Mirror;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -7,7 +7,6 @@
  * points that stay inside the entrance box, keep apart from earlier picks and have a complete path
  * to the player. Any failed check returns false through Wait with a reason and leaves entry null.
  */
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Reflection;

@@ -11,13 +11,8 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using ChaosNight;
-using FMODUnity;
 using ItsThePolice.Core;
-using Mirror;
-using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;

@@ -9,15 +9,10 @@
  */
 using System;
 using System.Collections.Generic;
-using BepInEx;
 using ChaosNight;
-using HarmonyLib;
 using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem.UI;
-using UnityEngine.UI;
 
 // Panic takes civilians off the controller and makes them wander their own NavMesh at speed. Restore gives
 // them back their original speed, stopping distance and place in the controller.

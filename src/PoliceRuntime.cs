@@ -9,14 +9,12 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
-using ChaosNight.Core;
 using ItsThePolice.Core;
 
 namespace ItsThePolice

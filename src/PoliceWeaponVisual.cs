@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Mirror;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

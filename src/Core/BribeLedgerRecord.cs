@@ -1,8 +1,6 @@
 /*
  * Holds a player id with two outcome flags for the bribe ledger.
  */
-using ItsThePolice.Core;
-
 namespace ItsThePolice.Core
 {
     /// <summary>

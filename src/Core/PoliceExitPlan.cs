@@ -2,9 +2,6 @@
  * Records one planned exit as an immutable value. Every field is readonly and set once by the
  * internal constructor, so only code in the same assembly can create a plan.
  */
-using System;
-using Core = ItsThePolice.Core;
-
 namespace ItsThePolice.Core
 {
     /// <summary>

@@ -245,8 +245,3 @@ namespace Extensions
     public static class MonoSingleton<T> where T : MonoBehaviour { public static T Instance => UnityEngine.Object.FindFirstObjectByType<T>(); }
     public static class NetworkSingleton<T> where T : NetworkBehaviour { public static T Instance => UnityEngine.Object.FindFirstObjectByType<T>(); }
 }
-namespace GameLogic { public class NetworkSoundManager : NetworkBehaviour { } }
-namespace GameLogic.Items { internal static class Placeholder { } }
-namespace Cosmos { internal static class Placeholder { } }
-namespace GameLogicEntities.MarbleArenaV2 { internal static class Placeholder { } }
-namespace UI.MarbleV2 { internal static class Placeholder { } }
