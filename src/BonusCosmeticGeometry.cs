@@ -1429,14 +1429,14 @@ namespace ItsThePolice
                         var c = body.Vertices[triangle[index + 2]];
                         double edge1x = b.X - a.X, edge1y = b.Y - a.Y, edge1z = b.Z - a.Z;
                         double edge2x = c.X - a.X, edge2y = c.Y - a.Y, edge2z = c.Z - a.Z;
-                        double cross_x = edge1y * edge2z - edge1z * edge2y;
-                        double cross_y = edge1z * edge2x - edge1x * edge2z;
-                        double cross_z = edge1x * edge2y - edge1y * edge2x;
-                        double crossLength = Math.Sqrt(cross_x * cross_x + cross_y * cross_y + cross_z * cross_z);
+                        double crossX = edge1y * edge2z - edge1z * edge2y;
+                        double crossY = edge1z * edge2x - edge1x * edge2z;
+                        double crossZ = edge1x * edge2y - edge1y * edge2x;
+                        double crossLength = Math.Sqrt(crossX * crossX + crossY * crossY + crossZ * crossZ);
                         // Skips degenerate triangles and any whose unit face normal has a Z below
                         // 0.2 (front) or above -0.2 (back). Side-facing and opposite-facing parts
                         // of the shirt therefore get no lettering.
-                        if (crossLength < 1e-10 || ((front ? cross_z : -cross_z) / crossLength) < 0.2)
+                        if (crossLength < 1e-10 || ((front ? crossZ : -crossZ) / crossLength) < 0.2)
                         {
                             continue;
                         }
@@ -1458,8 +1458,8 @@ namespace ItsThePolice
                         }
                         // This is twice the signed XY area of the source triangle. Near zero means
                         // the triangle is edge-on in XY, so barycentric weights cannot be solved.
-                        double areaX = edge1x * edge2y - edge1y * edge2x;
-                        if (Math.Abs(areaX) < 1e-10)
+                        double areaXY = edge1x * edge2y - edge1y * edge2x;
+                        if (Math.Abs(areaXY) < 1e-10)
                         {
                             continue;
                         }
@@ -1470,28 +1470,28 @@ namespace ItsThePolice
                             // point's XY position. Example: a point at b gives u = 1 and v = 0,
                             // and a point at a gives 0 for both.
                             double px = source.X - a.X, py = source.Y - a.Y;
-                            double u = (px * edge2y - py * edge2x) / areaX;
-                            double v = (edge1x * py - edge1y * px) / areaX;
+                            double u = (px * edge2y - py * edge2x) / areaXY;
+                            double v = (edge1x * py - edge1y * px) / areaXY;
                             var na = body.Normals[triangle[index]];
                             var nb = body.Normals[triangle[index + 1]];
                             var nc = body.Normals[triangle[index + 2]];
                             double nx = na.X + u * (nb.X - na.X) + v * (nc.X - na.X);
                             double ny = na.Y + u * (nb.Y - na.Y) + v * (nc.Y - na.Y);
                             double nz = na.Z + u * (nb.Z - na.Z) + v * (nc.Z - na.Z);
-                            double nlen = Math.Sqrt(nx * nx + ny * ny + nz * nz);
+                            double normalLength = Math.Sqrt(nx * nx + ny * ny + nz * nz);
                             // If the interpolated corner normals nearly cancel (length under 0.1),
                             // the face normal is used instead.
-                            if (nlen < 1e-1)
+                            if (normalLength < 1e-1)
                             {
-                                nx = cross_x / crossLength;
-                                ny = cross_y / crossLength;
-                                nz = cross_z / crossLength;
+                                nx = crossX / crossLength;
+                                ny = crossY / crossLength;
+                                nz = crossZ / crossLength;
                             }
                             else
                             {
-                                nx /= nlen;
-                                ny /= nlen;
-                                nz /= nlen;
+                                nx /= normalLength;
+                                ny /= normalLength;
+                                nz /= normalLength;
                             }
                             // X and Y come from the clipped point, while Z is re-interpolated
                             // across the triangle from u and v. The point is then moved offset

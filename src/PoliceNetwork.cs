@@ -1185,7 +1185,7 @@ namespace ItsThePolice
         /// </summary>
         static bool ValidCosmetic(int id)
         {
-            return id >= 740001 && id <= 740004 || id >= 740101 && id <= 740162;
+            return id >= PoliceCosmetics.CapId && id <= PoliceCosmetics.UniformId || id >= BonusCosmeticCatalog.FirstId && id <= BonusCosmeticCatalog.LastId;
         }
         /// <summary>
         /// Exactly 64 lowercase hex characters; uppercase is refused.
