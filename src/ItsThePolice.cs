@@ -538,7 +538,7 @@ namespace ItsThePolice
     }
 
     [HarmonyPatch(typeof(UICursorSimple), "Update")]
-    [HarmonyAfter("co.quasaza.gwyf.chaosnight")]
+    [HarmonyAfter(ChaosBridge.BaseGuid)]
     internal static class PoliceOwnedCursorUpdate
     {
         /// <summary>
@@ -610,7 +610,7 @@ namespace ItsThePolice
     }
 
     [HarmonyPatch(typeof(QuotaGun), "UserCode_CmdShootNpc__NPC__Vector3__Vector3")]
-    [HarmonyBefore("co.quasaza.gwyf.chaosnight")]
+    [HarmonyBefore(ChaosBridge.BaseGuid)]
     [HarmonyAfter("co.quasaza.gwyf.chaosnight.gun-reload")]
     internal static class PoliceGunTarget
     {

@@ -636,8 +636,8 @@ namespace ItsThePolice
                     {
                         // Both strings must equal the pair VersionsMatch checks on the host, or
                         // the peer is recorded but not accepted.
-                        NetworkClient.Send(new PoliceHello { Version = "0.5.2",
-                            BaseVersion = "0.6.4" }, 0);
+                        NetworkClient.Send(new PoliceHello { Version = PolicePlugin.Version,
+                            BaseVersion = ChaosBridge.BaseVersion }, 0);
                     }
                     catch (Exception error) { GuestReady = false; ReportError("hello-send", error); }
                 }
@@ -705,8 +705,8 @@ namespace ItsThePolice
 
         static bool VersionsMatch(PoliceHello message)
         {
-            return message.Version == "0.5.2"
-                && message.BaseVersion == "0.6.4";
+            return message.Version == PolicePlugin.Version
+                && message.BaseVersion == ChaosBridge.BaseVersion;
         }
 
         /// <summary>

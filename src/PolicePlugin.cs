@@ -103,7 +103,7 @@ namespace ItsThePolice
     /// The plugin loads only after the named dependency at the given minimum version, and only
     /// inside the named game process.
     /// </summary>
-    [BepInDependency("co.quasaza.gwyf.chaosnight", "0.6.4")]
+    [BepInDependency(ChaosBridge.BaseGuid, ChaosBridge.BaseVersion)]
     [BepInProcess("Gamble With Your Friends.exe"), BepInPlugin(PolicePlugin.Guid, "It's the police!", PolicePlugin.Version)]
     public sealed class PolicePlugin : BaseUnityPlugin
     {
@@ -172,7 +172,7 @@ namespace ItsThePolice
         /// or the add-on faulted. The shop root id is sent as 0 until the host layout is ready.
         /// Cosmetic and ATM data are added only when those objects exist.
         /// </summary>
-        private PoliceView MakeView() { var view = Runtime == null ? new PoliceView { Status = "Starting police add-on." } : Runtime.View(); view.Enabled = view.Enabled && hostEnabled.Value && !faulted; if (cosmetics != null) view.PurchasedCosmetics = cosmetics.PurchasedIds; view.ApparelShopLayoutReady = apparelShop != null && apparelShop.HostLayoutReady; view.ApparelShopRootNetId = (uint)(view.ApparelShopLayoutReady ? apparelShop.HostLayoutRootId : 0); if (Atm != null) { view.Atm = Atm.View(); view.UsedAtms = Atm.UsedAtms; } return view; }
+        private PoliceView MakeView() { var view = Runtime == null ? new PoliceView { Status = "Starting police add-on." } : Runtime.View(); view.Enabled = view.Enabled && hostEnabled.Value && !faulted; if (cosmetics != null) view.PurchasedCosmetics = cosmetics.PurchasedIds; view.ApparelShopLayoutReady = apparelShop != null && apparelShop.HostLayoutReady; view.ApparelShopRootNetId = view.ApparelShopLayoutReady ? apparelShop.HostLayoutRootId : 0; if (Atm != null) { view.Atm = Atm.View(); view.UsedAtms = Atm.UsedAtms; } return view; }
         /// <summary>
         /// Guest-side receipt of host state: it is stored as Runtime.GuestView and then fanned out.
         /// The same purchased cosmetic ids arrive with every view, so ApplyUnlock sees repeats.
