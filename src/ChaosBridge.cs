@@ -31,23 +31,23 @@ namespace ItsThePolice
         readonly object plugin;
         readonly MethodInfo allowed, dayActive, dayToken, party, proof, enterMerchant, leaveMerchant, ticketSpent, saveCheckpoint;
         readonly MethodInfo bailQuote, queueBail;
-        readonly System.Reflection.FieldInfo engine;
-        readonly System.Reflection.PropertyInfo bailBlocksInput, overlayBlocksInput;
-        static readonly System.Reflection.FieldInfo SaveInstance = AccessTools.Field(typeof(SaveManager), "_instance");
-        static readonly System.Reflection.FieldInfo NativeSaveData = AccessTools.Field(typeof(SaveManager), "currentSaveData");
-        internal static readonly System.Reflection.FieldInfo ManagerField
+        readonly FieldInfo engine;
+        readonly PropertyInfo bailBlocksInput, overlayBlocksInput;
+        static readonly FieldInfo SaveInstance = AccessTools.Field(typeof(SaveManager), "_instance");
+        static readonly FieldInfo NativeSaveData = AccessTools.Field(typeof(SaveManager), "currentSaveData");
+        internal static readonly FieldInfo ManagerField
             = AccessTools.Field(typeof(GameManager), "_instance");
-        internal static readonly System.Reflection.FieldInfo SpawnerField
+        internal static readonly FieldInfo SpawnerField
             = AccessTools.Field(typeof(NPCSpawner), "_instance");
-        internal static readonly System.Reflection.FieldInfo ControllerField
+        internal static readonly FieldInfo ControllerField
             = AccessTools.Field(typeof(NPCController), "_instance");
-        internal static readonly System.Reflection.FieldInfo ElevatorField
+        internal static readonly FieldInfo ElevatorField
             = AccessTools.Field(typeof(ElevatorManager), "_instance");
-        internal static readonly System.Reflection.FieldInfo OrganField
+        internal static readonly FieldInfo OrganField
             = AccessTools.Field(typeof(OrganManager), "_instance");
-        internal static readonly System.Reflection.FieldInfo NpcsField
+        internal static readonly FieldInfo NpcsField
             = AccessTools.Field(typeof(NPCSpawner), "NPCs");
-        internal static readonly System.Reflection.FieldInfo RagdollField
+        internal static readonly FieldInfo RagdollField
             = AccessTools.Field(typeof(NPC), "_ragdollRoutine");
         /// <summary>
         /// The combat type inside the base assembly is looked up by name. Each dependent handle
@@ -55,24 +55,24 @@ namespace ItsThePolice
         /// </summary>
         static readonly Type CombatType = typeof(ChaosNight.Plugin).Assembly.GetType(
             "ChaosNight.ChaosNpcCombat");
-        static readonly System.Reflection.FieldInfo CurrentCombat = CombatType == null
+        static readonly FieldInfo CurrentCombat = CombatType == null
             ? null : AccessTools.Field(CombatType, "current");
-        static readonly System.Reflection.FieldInfo CombatCorpses = CombatType == null
+        static readonly FieldInfo CombatCorpses = CombatType == null
             ? null : AccessTools.Field(CombatType, "corpses");
         static readonly Type AttemptType = CombatType == null ? null
             : CombatType.GetNestedType("KillAttempt",
-                System.Reflection.BindingFlags.NonPublic);
-        static readonly System.Reflection.FieldInfo AttemptConnection = AttemptType == null
+                BindingFlags.NonPublic);
+        static readonly FieldInfo AttemptConnection = AttemptType == null
             ? null : AccessTools.Field(AttemptType, "Connection");
-        static readonly System.Reflection.FieldInfo AttemptNpc = AttemptType == null
+        static readonly FieldInfo AttemptNpc = AttemptType == null
             ? null : AccessTools.Field(AttemptType, "Npc");
-        static readonly System.Reflection.FieldInfo AttemptKey = AttemptType == null
+        static readonly FieldInfo AttemptKey = AttemptType == null
             ? null : AccessTools.Field(AttemptType, "Key");
         /// <summary>
         /// Re-resolved on each access: the Complete overload taking one KillAttempt, or null when
         /// either type is missing.
         /// </summary>
-        internal static System.Reflection.MethodBase ConfirmedMurderMethod
+        internal static MethodBase ConfirmedMurderMethod
             => CombatType == null || AttemptType == null ? null
                 : AccessTools.Method(CombatType, "Complete",
                     new[] { AttemptType });
@@ -272,7 +272,7 @@ namespace ItsThePolice
             // The combat must be the currently active instance and the attempt exactly the nested
             // attempt type, so stale combats and other objects are rejected before any field is
             // read.
-            if (!Mirror.NetworkServer.active || combat == null || attempt == null
+            if (!NetworkServer.active || combat == null || attempt == null
                 || !object.ReferenceEquals(CurrentCombat.GetValue(null), combat)
                 || attempt.GetType() != AttemptType)
                 return false;

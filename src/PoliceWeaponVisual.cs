@@ -212,7 +212,7 @@ namespace ItsThePolice
                 Type manager = runtimeType.Assembly.GetType("FMODUnity.RuntimeManager", false);
                 playSound = manager == null ? null : manager.GetMethod("PlayOneShot",
                     System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public,
-                    (System.Reflection.Binder)null, new[] { runtimeType, typeof(Vector3) }, null);
+                    null, new[] { runtimeType, typeof(Vector3) }, null);
                 if (playSound == null) soundUnavailable = true;
             }
             catch { soundUnavailable = true; }
