@@ -375,12 +375,12 @@ namespace ItsThePolice
         /// </summary>
         static bool CreateEffectMaterial()
         {
-            LineRenderer adapter = nativeGun == null || GunLine == null ? null : GunLine.GetValue(nativeGun) as LineRenderer;
-            if (adapter != null && adapter.sharedMaterial != null) effectMaterial = new Material(adapter.sharedMaterial);
+            LineRenderer nativeLine = nativeGun == null || GunLine == null ? null : GunLine.GetValue(nativeGun) as LineRenderer;
+            if (nativeLine != null && nativeLine.sharedMaterial != null) effectMaterial = new Material(nativeLine.sharedMaterial);
             else
             {
-                Shader unavailable = Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Sprites/Default");
-                if (unavailable != null) effectMaterial = new Material(unavailable);
+                Shader shader = Shader.Find("Universal Render Pipeline/Unlit") ?? Shader.Find("Sprites/Default");
+                if (shader != null) effectMaterial = new Material(shader);
                 else if (PoliceCosmetics.Active != null && PoliceCosmetics.Active.Palette != null)
                     effectMaterial = new Material(PoliceCosmetics.Active.Palette[1]);
             }
