@@ -15,7 +15,7 @@ namespace ItsThePolice
     {
         internal static ConfigEntry<float> Bind(ConfigFile config)
         {
-            var entry = config.Bind("Host", "OfficerAccuracyPercent", 35F,
+            var entry = config.Bind("Host", "OfficerAccuracyPercent", OfficerAccuracyDefaults.Percent,
                 new ConfigDescription(
                     "Independent hit chance for each unobstructed officer shot. Three officers stagger their shots and retain the configured per-officer interval.",
                     new AcceptableValueRange<float>(0F, 100F)));
@@ -24,10 +24,10 @@ namespace ItsThePolice
             // Runs only while the stored version is below 1. It stores whatever
             // UpgradeLegacyDefault returns for the current value, and setting the version to 1
             // stops it from running again.
-            if (migration.Value < 1)
+            if (migration.Value < OfficerAccuracyDefaults.Revision)
             {
                 entry.Value = OfficerAccuracyDefaults.UpgradeLegacyDefault(entry.Value, migration.Value);
-                migration.Value = 1;
+                migration.Value = OfficerAccuracyDefaults.Revision;
             }
             return entry;
         }

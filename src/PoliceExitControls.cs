@@ -46,7 +46,7 @@ namespace ItsThePolice
         private readonly PoliceExitHold hold = new PoliceExitHold();
         private readonly PoliceChoicePolicy choice = new PoliceChoicePolicy();
         private string bindingHint = "";
-        internal PoliceExitControls(System.Action<PoliceActionKind, string> request)
+        internal PoliceExitControls(Action<PoliceActionKind, string> request)
         {
             send = request;
         }
@@ -63,7 +63,7 @@ namespace ItsThePolice
             hold.Completed();
             ShowChoices = false;
         }
-        internal void Choose(ItsThePolice.Core.PoliceActionKind kind)
+        internal void Choose(PoliceActionKind kind)
         {
             var selected = current;
             if (selected == null || !ShowChoices) return;
@@ -78,7 +78,7 @@ namespace ItsThePolice
         internal void Tick(PoliceView view, ulong local, Key surrender, Key bribe,
             float holdSeconds, bool allowed = true, bool ownChoiceCursor = false)
         {
-            var keyboard = UnityEngine.InputSystem.Keyboard.current;
+            var keyboard = Keyboard.current;
             WantedView targeted = null;
             // A local id of 0 counts as no player.
             if (view != null && view.Ready && view.Enabled && local != 0UL)
@@ -95,17 +95,16 @@ namespace ItsThePolice
                 (ownChoiceCursor ||
                 (InputEvents.ActiveLayer == InputLayer.Gameplay &&
                 Cursor.lockState == CursorLockMode.Locked));
-            var visible = gameplay && choice.Visible;
-            ShowChoices = visible;
+            ShowChoices = gameplay && choice.Visible;
             if (targeted != null) hold.Feedback(targeted.ActionFeedbackSequence,
                 targeted.ActionFeedback, Time.unscaledTime);
-            // Key holds need a keyboard and two distinct bound keys; otherwise role is false, the
+            // Key holds need a keyboard and two distinct bound keys; otherwise keysUsable is false, the
             // hold path is disabled and bindingHint explains why.
-            var role = keyboard != null && surrender != Key.None && bribe != Key.None &&
+            var keysUsable = keyboard != null && surrender != Key.None && bribe != Key.None &&
                 surrender != bribe;
             bindingHint = keyboard == null ?
                 "Hold Alt and click an option." :
-                !role ?
+                !keysUsable ?
                 "Choose different surrender and bribe keys in Local settings." : "";
             // With the plugin's own cursor, digits select directly; only one acts per frame,
             // checked in the order 3, 1, 2.
@@ -115,7 +114,7 @@ namespace ItsThePolice
                 else if (Down(keyboard, Key.Digit1)) Choose(PoliceActionKind.Surrender);
                 else if (Down(keyboard, Key.Digit2)) Choose(PoliceActionKind.Bribe);
             }
-            var action = hold.Tick(ShowChoices && role, Pressed(keyboard, surrender),
+            var action = hold.Tick(ShowChoices && keysUsable, Pressed(keyboard, surrender),
                 Pressed(keyboard, bribe), targeted == null ? "" : targeted.ActionQuote,
                 targeted != null && targeted.CanSurrender,
                 targeted != null && targeted.CanBribe,
@@ -130,12 +129,12 @@ namespace ItsThePolice
         /// Down fires on the press frame only, while Pressed stays true while held; indexer
         /// exceptions read as not pressed.
         /// </summary>
-        private static bool Down(UnityEngine.InputSystem.Keyboard keyboard, Key key)
+        private static bool Down(Keyboard keyboard, Key key)
         {
             try { return keyboard != null && keyboard[key] != null && keyboard[key].wasPressedThisFrame; }
             catch { return false; }
         }
-        private static bool Pressed(UnityEngine.InputSystem.Keyboard keyboard, Key key)
+        private static bool Pressed(Keyboard keyboard, Key key)
         {
             try { return keyboard != null && key != Key.None && keyboard[key] != null && keyboard[key].isPressed; }
             catch { return false; }
@@ -231,10 +230,10 @@ namespace ItsThePolice
                 return null;
             }
             var kind = left ? PoliceActionKind.Surrender : PoliceActionKind.Bribe;
-            var identity = left ? "Surrender" : "Bribe";
+            var actionName = left ? "Surrender" : "Bribe";
             // A change of quote or key during a hold cancels it rather than carrying progress
             // over.
-            if (ActiveAction.Length != 0 && (quote != offer || identity != ActiveAction))
+            if (ActiveAction.Length != 0 && (quote != offer || actionName != ActiveAction))
             {
                 Cancel(true);
                 Hint = "The offer changed. Release the key and hold again.";
@@ -246,7 +245,7 @@ namespace ItsThePolice
             if (ActiveAction.Length == 0)
             {
                 quote = offer;
-                ActiveAction = identity;
+                ActiveAction = actionName;
                 started = now;
                 Hint = "";
                 return null;
