@@ -73,7 +73,7 @@ namespace ItsThePolice
                     "the wanted player or wave is unavailable.");
             // Ids must be positive and distinct, so {3, 3} fails on the second Add; positive ids
             // also keep id % 4 non-negative for the lane rotation.
-            var ids = new System.Collections.Generic.HashSet<int>();
+            var ids = new HashSet<int>();
             foreach (var id in officerIds)
                 if (id <= 0 || !ids.Add(id))
                     return Wait(out reason, "the officer wave is invalid.");
@@ -143,12 +143,12 @@ namespace ItsThePolice
             // Horizontal vector from the player spawn point out to the frame, accepted for lengths
             // 0.5 to 15. Example: spawn (0,0,0) and frame (0,0,2) give outward (0,0,1) and
             // sideways Cross(up, outward) = (1,0,0).
-            var toElevator = doorway - spawnSource; toElevator.y = 0f;
-            if (!Finite(doorway) || !Finite(spawnSource) || !Finite(toElevator) ||
-                toElevator.sqrMagnitude < 0.25f || toElevator.sqrMagnitude > 225f)
+            var outward = doorway - spawnSource; outward.y = 0f;
+            if (!Finite(doorway) || !Finite(spawnSource) || !Finite(outward) ||
+                outward.sqrMagnitude < 0.25f || outward.sqrMagnitude > 225f)
                 return Wait(out reason, "the native elevator doorway geometry is invalid.");
-            toElevator.Normalize();
-            var sideways = Vector3.Cross(Vector3.up, toElevator).normalized;
+            outward.Normalize();
+            var sideways = Vector3.Cross(Vector3.up, outward).normalized;
 
             var spawner = ChaosBridge.Spawner;
             var agentPrefab = spawner == null || spawner.npcPrefab == null ? null :
@@ -182,13 +182,13 @@ namespace ItsThePolice
                         // The officer id picks the starting lane; trying every lane keeps a
                         // blocked first slot from rejecting an otherwise valid entry.
                         int lane = (laneIndex + officerIds[k] % Lanes.Length) % Lanes.Length;
-                        var desired = doorway + toElevator * Depths[depthIndex] + sideways * Lanes[lane];
+                        var desired = doorway + outward * Depths[depthIndex] + sideways * Lanes[lane];
                         NavMeshHit hit;
                         // A candidate is kept only if it snaps, stays in the box, keeps its
                         // spacing and has a complete path to the player; the path object is reused
                         // across tries.
                         if (NavMesh.SamplePosition(desired, out hit, SampleRadius, filter) &&
-                            WithinEntrance(hit.position, doorway, toElevator, sideways) &&
+                            WithinEntrance(hit.position, doorway, outward, sideways) &&
                             Separated(hit.position, selected, k) &&
                             NavMesh.CalculatePath(hit.position, targetHit.position, filter, path) &&
                             path.status == NavMeshPathStatus.PathComplete)
@@ -204,7 +204,7 @@ namespace ItsThePolice
                 Holder = holder,
                 FloorIndex = floor.floorIndex,
                 Positions = selected,
-                Rotation = Quaternion.LookRotation(toElevator)
+                Rotation = Quaternion.LookRotation(outward)
             };
             return true;
         }
