@@ -26,8 +26,8 @@ namespace ItsThePolice
         /// Holds per-id timing for every tracked body; its capacity matches the 512-entry limit
         /// that every public entry point checks before doing any work.
         /// </summary>
-        private readonly ItsThePolice.Core.CorpseClock clock =
-            new ItsThePolice.Core.CorpseClock(512);
+        private readonly Core.CorpseClock clock =
+            new Core.CorpseClock(Core.CorpseClock.MaximumCivilians);
         /// <summary>
         /// Maps a network id to the NPC instance last seen under it, so a reused id or a respawned
         /// object can be told apart by reference.
@@ -70,7 +70,7 @@ namespace ItsThePolice
         {
             // A malformed call does nothing: an inactive server, a missing or oversized pool, or a
             // time that is NaN, infinite or negative all return early.
-            if (disposed || !NetworkServer.active || pool == null || pool.Count > 512 ||
+            if (disposed || !NetworkServer.active || pool == null || pool.Count > Core.CorpseClock.MaximumCivilians ||
                 double.IsNaN(now) || double.IsInfinity(now) || now < 0)
                 return;
             // Prunes first so stale entries from destroyed or re-identified NPCs are restored
@@ -143,7 +143,7 @@ namespace ItsThePolice
         {
             // The whole message is rejected, not trimmed: one null, zero, duplicate or
             // out-of-range entry, or any time outside 0 to 20 seconds, discards every entry.
-            if (disposed || value == null || corpses == null || corpses.Length > 512)
+            if (disposed || value == null || corpses == null || corpses.Length > Core.CorpseClock.MaximumCivilians)
                 return;
             HashSet<uint> current = new HashSet<uint>();
             foreach (CorpseView corpse in corpses)
@@ -183,7 +183,7 @@ namespace ItsThePolice
         /// </summary>
         internal void PresentGuest(CorpseView[] corpses, double now)
         {
-            if (disposed || corpses == null || corpses.Length > 512 ||
+            if (disposed || corpses == null || corpses.Length > Core.CorpseClock.MaximumCivilians ||
                 double.IsNaN(now) || double.IsInfinity(now) || now < 0)
                 return;
             Prune();

@@ -1434,8 +1434,8 @@ namespace ItsThePolice
             // clear reason is empty or one of the listed labels, a non-empty reason needs a
             // player, and its timer stays within 0-10 s.
             if (state == null || state.Wanted == null || state.Wanted.Length > 6
-                || state.Guards == null || state.Guards.Length > 256
-                || state.Corpses == null || state.Corpses.Length > 512
+                || state.Guards == null || state.Guards.Length > Core.CorpseClock.MaximumGuards
+                || state.Corpses == null || state.Corpses.Length > Core.CorpseClock.MaximumCivilians
                 || !ValidUiText(state.CorpseScope, 128)
                 || state.Corpses.Length > 0 && string.IsNullOrEmpty(state.CorpseScope)
                 || state.ApparelShopLayoutReady && state.ApparelShopRootNetId == 0

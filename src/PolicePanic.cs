@@ -65,7 +65,7 @@ namespace ItsThePolice {
             var civilians = ChaosBridge.Civilians;
             // With more than 512 civilians every call returns here, so the panic look is shown on
             // no one.
-            if (civilians == null || civilians.Count > 512) return;
+            if (civilians == null || civilians.Count > Core.CorpseClock.MaximumCivilians) return;
             foreach (var npc in civilians) {
                 if (npc == null || PoliceRuntime.IsGuard(npc) || !npc.gameObject.activeInHierarchy) continue;
                 if (ChaosGunTargeting.NpcPanicControls(npc) || ChaosGunTargeting.NpcConfirmedDead(npc)) continue;
@@ -94,7 +94,7 @@ namespace ItsThePolice {
             nextMove = Time.time + 0.6;
             var controller = ChaosBridge.Controller;
             var civilians = ChaosBridge.Civilians;
-            if (controller == null || civilians == null || civilians.Count > 512) return;
+            if (controller == null || civilians == null || civilians.Count > Core.CorpseClock.MaximumCivilians) return;
             foreach (var npc in civilians) {
                 if (npc == null || PoliceRuntime.IsGuard(npc) || !npc.gameObject.activeInHierarchy) continue;
                 if (ChaosGunTargeting.NpcPanicControls(npc) || ChaosGunTargeting.NpcConfirmedDead(npc)) continue;

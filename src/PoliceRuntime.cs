@@ -288,7 +288,7 @@ namespace ItsThePolice
             PoliceDeadEyes.Observe(npc, true);
             // The corpse stays for 20 real seconds before the sweep removes it, which also frees
             // spawn capacity.
-            guardCorpseDeadlines[marker.Id] = Time.unscaledTime + 20.0;
+            guardCorpseDeadlines[marker.Id] = Time.unscaledTime + CorpseClock.Lifetime;
             director.OnOfficerKilled(marker.Id, Time.time);
             if (Atm != null) Atm.OfficerKilled(marker.Target, marker.Id);
             // Hurt carries the hit point from the server-side validation.
@@ -341,11 +341,11 @@ namespace ItsThePolice
                 director.DeferWaveArrival(player, Time.time);
                 // ATM incidents allow up to 7 officers and ordinary pursuits up to 3; an empty or
                 // oversized id list holds the integration.
-                int maxSquad = director.IsExternalIncident(player) ? 7 : 3;
+                int maxSquad = director.IsExternalIncident(player) ? AtmRobberyDirector.HighHeatOfficers : PoliceDirector.OfficersPerWave;
                 if (item.OfficerIds == null || item.OfficerIds.Length == 0 || item.OfficerIds.Length > maxSquad) { Hold("The pending police wave is invalid."); return; }
                 // Caps tracked officers, corpses included, at 256. With 254 tracked and a wave of
                 // 3, 254 > 253, so the wave waits for a sweep.
-                if (guards.Count > 256 - item.OfficerIds.Length) { pending.Reason = "Police are waiting at the elevator until the 20-second corpse cleanup frees officer capacity."; continue; }
+                if (guards.Count > CorpseClock.MaximumGuards - item.OfficerIds.Length) { pending.Reason = "Police are waiting at the elevator until the 20-second corpse cleanup frees officer capacity."; continue; }
                 NetworkConnectionToClient connection = bridge.Connection(player);
                 PlayerController target = connection == null || connection.identity == null ? null : connection.identity.GetComponent<PlayerController>();
                 PoliceElevatorEntry entry;

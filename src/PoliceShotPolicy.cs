@@ -125,7 +125,7 @@ namespace ItsThePolice
                 // Distance exceeds the radius here, so the asin is defined; it gives the angle at
                 // which the ray grazes the sphere. Radius 1 at distance 10 gives about 5.74
                 // degrees; radius 0.5 gives about 2.87 degrees, so the 5-degree floor wins.
-                double angle = Math.Max(PoliceShotPolicy.MissConeDegrees * Math.PI / 180.0,
+                double angle = Math.Max(MissConeDegrees * Math.PI / 180.0,
                     Math.Asin(targetProjection / distance));
                 // Near-vertical shots use the Z axis as reference so the cross product does not
                 // shrink toward zero.
