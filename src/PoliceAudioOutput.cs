@@ -314,7 +314,7 @@ namespace ItsThePolice
         /// </summary>
         internal static float[] Mumble(int phrase, bool radio)
         {
-            if (phrase < 0 || phrase >= (radio ? 4 : 8)) throw new ArgumentOutOfRangeException("phrase");
+            if (phrase < 0 || phrase >= (radio ? PoliceSpeech.RadioPhraseCount : PoliceSpeech.PhraseCount)) throw new ArgumentOutOfRangeException("phrase");
             var random = new System.Random(17071 + phrase * 7919 + (radio ? 9001 : 0));
             int syllables = 9 + phrase % 4;
             var output = new float[(int)((2.45 + phrase % 4 * .15) * Rate)];
@@ -429,7 +429,7 @@ namespace ItsThePolice
         private static void Normalize(float[] samples, float rmsTarget, float peakLimit)
         {
             double energy = 0, peak = 0;
-            foreach (float v in samples) { float value = v; energy += value * value; peak = Math.Max(peak, Math.Abs(value)); }
+            foreach (float value in samples) { energy += value * value; peak = Math.Max(peak, Math.Abs(value)); }
             if (peak == 0) return;
             double scale = Math.Min(peakLimit / peak, rmsTarget / Math.Sqrt(energy / samples.Length));
             for (int i = 0; i < samples.Length; i++) samples[i] = (float)(samples[i] * scale);

@@ -87,7 +87,7 @@ namespace ItsThePolice
             if (npc.netId != 0) byId[npc.netId] = speaker;
         }
 
-        public static void TryTaunt(ulong culprit, System.Collections.Generic.IList<NPC> eligibleLiveOfficers, System.Action<uint, int> broadcast)
+        public static void TryTaunt(ulong culprit, IList<NPC> eligibleLiveOfficers, System.Action<uint, int> broadcast)
         {
             // Runs only on the server; the chosen officer and phrase reach clients only through
             // broadcast.
@@ -145,7 +145,7 @@ namespace ItsThePolice
             if (visible >= MaximumVisibleBubbles && oldest != null) Hide(oldest);
         }
 
-        public static void TryRadio(System.Collections.Generic.IList<NPC> eligibleLiveOfficers, System.Action<uint, int> broadcast)
+        public static void TryRadio(IList<NPC> eligibleLiveOfficers, System.Action<uint, int> broadcast)
         {
             if (!NetworkServer.active || broadcast == null || eligibleLiveOfficers == null || eligibleLiveOfficers.Count == 0 || eligibleLiveOfficers.Count > MaximumSpeakers) return;
             // The first eligible call only schedules the first line, 15 to 30 seconds ahead.
@@ -387,7 +387,7 @@ namespace ItsThePolice
         internal bool TryChoose(ulong culprit, uint[] officers, double now, out uint officer, out int phrase)
         {
             officer = 0; phrase = 0;
-            if (culprit == 0 || officers == null || officers.Length == 0 || officers.Length > 32 || double.IsNaN(now) || double.IsInfinity(now)) return false;
+            if (culprit == 0 || officers == null || officers.Length == 0 || officers.Length > PoliceSpeech.MaximumSpeakers || double.IsNaN(now) || double.IsInfinity(now)) return false;
             foreach (uint id in officers) if (id == 0) return false;
             Target target;
             if (!targets.TryGetValue(culprit, out target))
