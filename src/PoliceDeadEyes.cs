@@ -287,14 +287,14 @@ namespace ItsThePolice
             // if a later step throws.
             visual.Meshes.Add(mark);
 
-            var owner = new GameObject("ItsThePolice dead-eye X");
-            visual.Objects.Add(owner);
+            var markObject = new GameObject("ItsThePolice dead-eye X");
+            visual.Objects.Add(markObject);
             // Same layer here and the same rendering layer mask below as the eye, so the mark is
             // culled and rendered like the eye.
-            owner.layer = eye.gameObject.layer;
-            owner.transform.SetParent(eye, false);
-            owner.AddComponent<MeshFilter>().sharedMesh = mark;
-            var markRenderer = owner.AddComponent<MeshRenderer>();
+            markObject.layer = eye.gameObject.layer;
+            markObject.transform.SetParent(eye, false);
+            markObject.AddComponent<MeshFilter>().sharedMesh = mark;
+            var markRenderer = markObject.AddComponent<MeshRenderer>();
             visual.Marks.Add(markRenderer);
             if (crossMaterial == null)
             {
@@ -345,9 +345,9 @@ namespace ItsThePolice
             foreach (var pupil in visual.Pupils.Keys)
                 if (pupil != null && pupil.enabled)
                     pupil.enabled = false;
-            foreach (var owner in visual.Objects)
-                if (owner != null && !owner.activeSelf)
-                    owner.SetActive(true);
+            foreach (var markObject in visual.Objects)
+                if (markObject != null && !markObject.activeSelf)
+                    markObject.SetActive(true);
             foreach (var mark in visual.Marks)
                 if (mark != null && !mark.enabled)
                     mark.enabled = true;
@@ -368,18 +368,18 @@ namespace ItsThePolice
             var normals = new List<Vector3>(68);
             var triangles = new List<int>(384);
 
-            for (int quarter = 0; quarter < 2; quarter++)
+            for (int strip = 0; strip < 2; strip++)
             {
-                int quarterStart = vertices.Count;
-                float verticalSign = quarter == 0 ? 1f : -1f;
+                int stripStart = vertices.Count;
+                float verticalSign = strip == 0 ? 1f : -1f;
                 for (int i = 0; i <= 16; i++)
                 {
-                    float rapidity = -0.6f + i * 0.075f;
+                    float t = -0.6f + i * 0.075f;
                     for (int edge = 0; edge < 2; edge++)
                     {
-                        float opposite = edge == 0 ? -0.085f : 0.085f;
-                        float w = rapidity + opposite;
-                        float v = verticalSign * (rapidity - opposite);
+                        float offset = edge == 0 ? -0.085f : 0.085f;
+                        float w = t + offset;
+                        float v = verticalSign * (t - offset);
                         // Depth follows the unit sphere and is then scaled by the extents and
                         // pushed out by 3.5% of extents.z so the X sits just above the surface. At
                         // t=0 on the first edge, w=-0.085, v=0.085 and z≈0.9928.
@@ -396,7 +396,7 @@ namespace ItsThePolice
                         // Each pair of neighbouring samples forms a quad written as two triangles
                         // in both windings, so the strip shows from either side: 16 quads × 2
                         // strips × 12 indices = 384.
-                        int q = quarterStart + (i - 1) * 2;
+                        int q = stripStart + (i - 1) * 2;
                         triangles.AddRange(new[] {q, q + 1, q + 2,
                             q + 1, q + 3, q + 2, q + 2, q + 1, q,
                             q + 2, q + 3, q + 1});
@@ -471,13 +471,13 @@ namespace ItsThePolice
                 UnityEngine.Object.Destroy(visual.Owner);
             }
             visual.Owner = null;
-            foreach (var owner in visual.Objects)
-                if (owner != null)
+            foreach (var markObject in visual.Objects)
+                if (markObject != null)
                 {
                     // Deactivated at once because Destroy only takes effect at the end of the
                     // frame.
-                    owner.SetActive(false);
-                    UnityEngine.Object.Destroy(owner);
+                    markObject.SetActive(false);
+                    UnityEngine.Object.Destroy(markObject);
                 }
             foreach (var generated in visual.Meshes)
                 if (generated != null)
