@@ -124,13 +124,13 @@ namespace ItsThePolice
         internal CorpseView[] View(double now)
         {
             List<CorpseView> views = new List<CorpseView>();
-            foreach (KeyValuePair<uint, NPC> byId in bodies)
+            foreach (KeyValuePair<uint, NPC> pair in bodies)
             {
-                if (byId.Value != null && byId.Value.netId == byId.Key)
+                if (pair.Value != null && pair.Value.netId == pair.Key)
                     views.Add(new CorpseView
                     {
-                        NetId = byId.Key,
-                        SecondsRemaining = (float)clock.Remaining(byId.Key, now)
+                        NetId = pair.Key,
+                        SecondsRemaining = (float)clock.Remaining(pair.Key, now)
                     });
             }
             // Sorting by id gives the same order for the same set of bodies, whatever the
@@ -150,7 +150,7 @@ namespace ItsThePolice
             {
                 if (corpse == null || corpse.NetId == 0 || !current.Add(corpse.NetId) ||
                     float.IsNaN(corpse.SecondsRemaining) || float.IsInfinity(corpse.SecondsRemaining) ||
-                    corpse.SecondsRemaining < 0 || corpse.SecondsRemaining > 20d)
+                    corpse.SecondsRemaining < 0 || corpse.SecondsRemaining > Core.CorpseClock.Lifetime)
                     return;
             }
             if (double.IsNaN(now) || double.IsInfinity(now) || now < 0)
@@ -420,12 +420,12 @@ namespace ItsThePolice
         private void Prune()
         {
             stale.Clear();
-            foreach (KeyValuePair<uint, NPC> byId in bodies)
+            foreach (KeyValuePair<uint, NPC> pair in bodies)
             {
                 // Unity's overloaded null check also catches destroyed objects, and a changed
                 // netId means the id no longer names this object.
-                if (byId.Value == null || byId.Value.netId != byId.Key)
-                    stale.Add(byId.Key);
+                if (pair.Value == null || pair.Value.netId != pair.Key)
+                    stale.Add(pair.Key);
             }
             foreach (uint id in stale)
             {
