@@ -184,10 +184,10 @@ namespace ItsThePolice
             /// </summary>
             internal Mesh Patch(Vector3 local, float worldRadius, float gap)
             {
-                List<Vector3> dots = new List<Vector3>();
-                List<int> q = new List<int>();
+                List<Vector3> patchVertices = new List<Vector3>();
+                List<int> patchTriangles = new List<int>();
                 Vector3 center = Frame.TransformPoint(local);
-                for (int i = 0; i < triangles.Length && dots.Count < 1536; i += 3)
+                for (int i = 0; i < triangles.Length && patchVertices.Count < 1536; i += 3)
                 {
                     Vector3 a = vertices[triangles[i]], b = vertices[triangles[i + 1]], c = vertices[triangles[i + 2]];
                     Vector3 point = Closest(local, a, b, c);
@@ -195,15 +195,15 @@ namespace ItsThePolice
                     Vector3 outward = Vector3.Cross(b - a, c - a).normalized;
                     // A degenerate triangle normalizes to a zero vector, so this drops it.
                     if (outward.sqrMagnitude < .5f) continue;
-                    int start = dots.Count;
-                    dots.Add(a + outward * gap); dots.Add(b + outward * gap); dots.Add(c + outward * gap);
-                    q.Add(start); q.Add(start + 1); q.Add(start + 2);
+                    int start = patchVertices.Count;
+                    patchVertices.Add(a + outward * gap); patchVertices.Add(b + outward * gap); patchVertices.Add(c + outward * gap);
+                    patchTriangles.Add(start); patchTriangles.Add(start + 1); patchTriangles.Add(start + 2);
                 }
                 // Null when nothing lies within the radius. BloodPatch then makes no patch.
-                if (dots.Count == 0) return null;
+                if (patchVertices.Count == 0) return null;
                 Mesh mesh = new Mesh { name = "Blood fitted to native officer triangles" };
-                mesh.SetVertices(dots);
-                mesh.SetTriangles(q, 0);
+                mesh.SetVertices(patchVertices);
+                mesh.SetTriangles(patchTriangles, 0);
                 mesh.RecalculateBounds();
                 mesh.RecalculateNormals();
                 return mesh;
@@ -738,7 +738,7 @@ namespace ItsThePolice
             {
                 NPC npc = __instance == null ? null : __instance.GetComponentInParent<NPC>();
                 Outfit outfit;
-                if (npc != null && outfits.TryGetValue(npc, out outfit)) PoliceAppearance.SuppressPreset(__instance, outfit);
+                if (npc != null && outfits.TryGetValue(npc, out outfit)) SuppressPreset(__instance, outfit);
             }
         }
     }
