@@ -48,7 +48,7 @@ namespace ItsThePolice
         /// </summary>
         public bool IsCatalogId(int id) { return IsPoliceId(id) || BonusCosmeticCatalog.IsBonusId(id); }
 
-        readonly System.Action<string> log;
+        readonly Action<string> log;
         /// <summary>
         /// Holds only the CosmeticData objects this instance created. Membership here is the test
         /// every method uses for "one of ours".
