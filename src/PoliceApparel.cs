@@ -101,7 +101,7 @@ namespace ItsThePolice
                 if (stream.Length > 32768L || reader.ReadInt32() != Format) throw new InvalidDataException("Unsupported apparel companion file.");
                 var value = new ApparelSaveRecord { Scope = reader.ReadString(), NativeHash = reader.ReadString(),
                     LogicalHash = reader.ReadString(), Revision = reader.ReadInt32() };
-                var count = reader.ReadInt32(); if (count < 0 || count > 64) throw new InvalidDataException("Invalid apparel stock count.");
+                var count = reader.ReadInt32(); if (count < 0 || count > PoliceApparelPolicy.MaximumStock) throw new InvalidDataException("Invalid apparel stock count.");
                 for (var index = 0; index < count; index++) value.Stock.Add(new ApparelStockRecord
                 { Slot = reader.ReadString(), CosmeticId = reader.ReadInt32(), Purchased = reader.ReadBoolean() });
                 if (stream.Position != stream.Length || value.Scope != scope) throw new InvalidDataException("Invalid apparel companion scope.");
@@ -126,7 +126,7 @@ namespace ItsThePolice
         public static void Validate(ApparelSaveRecord value)
         {
             if (value == null || string.IsNullOrEmpty(value.Scope) || value.Scope.Length > 256 || value.Revision < 0
-                || value.Stock == null || value.Stock.Count > 64 || !Digest(value.LogicalHash)
+                || value.Stock == null || value.Stock.Count > PoliceApparelPolicy.MaximumStock || !Digest(value.LogicalHash)
                 || !string.IsNullOrEmpty(value.NativeHash) && !Digest(value.NativeHash)) throw new InvalidDataException("Invalid apparel companion metadata.");
             var slots = new HashSet<string>(StringComparer.Ordinal);
             foreach (var record in value.Stock)
