@@ -39,7 +39,7 @@ namespace ItsThePolice
         /// Runs even when the command throws, so Current is restored; returning the exception
         /// rethrows it.
         /// </summary>
-        private static System.Exception Finalizer(System.Exception __exception, ApparelCommandContext __state)
+        private static Exception Finalizer(Exception __exception, ApparelCommandContext __state)
         {
             ApparelCommandContext.Current = __state;
             return __exception;

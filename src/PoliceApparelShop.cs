@@ -350,37 +350,37 @@ namespace ItsThePolice
         private bool ApplyLayout()
         {
             if (shopRoot == null || wardrobe == null) return false;
-            Transform pile = shopRoot.Find("ItemStamps"); Transform[] p = new Transform[4], f = new Transform[4];
+            Transform pile = shopRoot.Find("ItemStamps"); Transform[] podiums = new Transform[4], floorStamps = new Transform[4];
             for (int i = 0; i < 4; i++)
             {
-                p[i] = shopRoot.Find(PodiumNames[i]); f[i] = pile.Find(FloorStampNames[i]);
-                if (p[i] == null || f[i] == null || !StaticPodium(p[i])) return false;
+                podiums[i] = shopRoot.Find(PodiumNames[i]); floorStamps[i] = pile.Find(FloorStampNames[i]);
+                if (podiums[i] == null || floorStamps[i] == null || !StaticPodium(podiums[i])) return false;
                 // Mesh-space bounds scaled by local scale. For example, a mesh 1.0 wide at scale
                 // 1.2 gives 1.2, which exceeds 1.13, so the layout is rejected.
-                Bounds shape = p[i].GetComponent<MeshFilter>().sharedMesh.bounds;
-                Vector3 size = Vector3.Scale(shape.size, p[i].localScale);
+                Bounds shape = podiums[i].GetComponent<MeshFilter>().sharedMesh.bounds;
+                Vector3 size = Vector3.Scale(shape.size, podiums[i].localScale);
                 if (Mathf.Abs(size.x) > 1.13f || Mathf.Abs(size.z) > 1.13f) return false;
             }
-            for (int i = 0; i < 8; i++) if (!PoliceApparelPolicy.PlacementValid(i, .56)) return false;
-            if (NetworkServer.active && !GridClear(p)) return false;
+            for (int i = 0; i < PoliceApparelPolicy.TotalFloorDisplays; i++) if (!PoliceApparelPolicy.PlacementValid(i, PoliceApparelPolicy.PodiumRadius)) return false;
+            if (NetworkServer.active && !GridClear(podiums)) return false;
             for (int i = 0; i < 4; i++)
             {
                 // Keeps the podium's height and takes x and z from the policy grid.
-                Vector3 from = p[i].localPosition, to = new Vector3(PoliceApparelPolicy.Column(i), from.y, PoliceApparelPolicy.Row(i));
-                moved.Add(new Moved { Transform = p[i], Position = from });
+                Vector3 from = podiums[i].localPosition, to = new Vector3(PoliceApparelPolicy.Column(i), from.y, PoliceApparelPolicy.Row(i));
+                moved.Add(new Moved { Transform = podiums[i], Position = from });
                 // The local offset is converted through the root's rotation and scale into a world
                 // offset. The stamp is moved in world space by that same offset so it stays on its
                 // podium.
                 Vector3 delta = shopRoot.TransformVector(to - from);
-                moved.Add(new Moved { Transform = f[i], Position = f[i].localPosition });
-                p[i].localPosition = to; f[i].position += delta;
+                moved.Add(new Moved { Transform = floorStamps[i], Position = floorStamps[i].localPosition });
+                podiums[i].localPosition = to; floorStamps[i].position += delta;
                 // A world-space stamp moving without its owning capsule is a paid display mismatch.
                 if (NetworkServer.active)
                 {
                     // Host only, because ServerTeleport is a server call. Free capsules resting on
                     // this stamp move with it; held, pocketed or checkout capsules are left where
                     // they are.
-                    ItemStamp floorStamp = f[i].GetComponent<ItemStamp>();
+                    ItemStamp floorStamp = floorStamps[i].GetComponent<ItemStamp>();
                     GachaSphere[] allSpheres = UnityEngine.Object.FindObjectsByType<GachaSphere>(FindObjectsSortMode.None);
                     for (int sr = 0; sr < allSpheres.Length; sr++)
                     {
@@ -397,9 +397,9 @@ namespace ItsThePolice
                 {
                     // Clones podium 0 after it has moved, parented to the shop root, at podium 0's
                     // height.
-                    GameObject clone = UnityEngine.Object.Instantiate(p[0].gameObject, shopRoot);
+                    GameObject clone = UnityEngine.Object.Instantiate(podiums[0].gameObject, shopRoot);
                     clone.name = "Police added apparel podium " + (i - 3);
-                    clone.transform.localPosition = new Vector3(PoliceApparelPolicy.Column(i), p[0].localPosition.y, PoliceApparelPolicy.Row(i));
+                    clone.transform.localPosition = new Vector3(PoliceApparelPolicy.Column(i), podiums[0].localPosition.y, PoliceApparelPolicy.Row(i));
                     addedPodiums.Add(clone.transform);
                     AddPodiumLabel(clone.transform, "MOD APPAREL");
                 }
