@@ -506,7 +506,7 @@ namespace ItsThePolice
                 if (!stock.TryGetValue(key, out value))
                 {
                     // Caps tracked entries at 64; going past that throws.
-                    if (stock.Count >= 64) throw new InvalidOperationException("Unexpected native apparel stock count.");
+                    if (stock.Count >= PoliceApparelPolicy.MaximumStock) throw new InvalidOperationException("Unexpected native apparel stock count.");
                     value = new Stock { Key = key, Stamp = floorStamp, Sphere = sphere, Record = FindRecord(key, sphere.CosmeticId), ModOnly = false };
                     stock.Add(key, value);
                 }
@@ -535,7 +535,7 @@ namespace ItsThePolice
             int[] all = CosmeticDataManager.GetValidCosmeticIdsSorted();
             int[] pool = PoliceApparelPolicy.Pool(all, cosmetics.IsCatalogId, true); if (pool.Length < 2) return false;
             System.Random random = new System.Random(Seed(scope));
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < PoliceApparelPolicy.AddedDisplays; i++)
             {
                 string key = "added/" + i; int fallback = pool[random.Next(pool.Length)];
                 Stock value;
@@ -844,7 +844,7 @@ namespace ItsThePolice
                 state.Revision = checked(beforeRevision + 1);
                 if (!SaveAndVerify()) throw new IOException("Native save and apparel companion were not verified.");
                 committed = true;
-                if (committedShopSpend != null) { try { committedShopSpend(2); } catch (Exception ex) { Report("committed apparel shop bookkeeping", ex); } }
+                if (committedShopSpend != null) { try { committedShopSpend(PoliceApparelPolicy.RerollPrice); } catch (Exception ex) { Report("committed apparel shop bookkeeping", ex); } }
                 Write("Apparel refreshed: " + eligible.Count + " unpurchased items, exactly 2 tickets. Held, pocketed and checkout items retained.");
             }
             finally
@@ -1105,7 +1105,7 @@ namespace ItsThePolice
         private bool GridClear(Transform[] originals)
         {
             if (Vector3.Dot(shopRoot.up, Vector3.up) < .999f) return false;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < PoliceApparelPolicy.TotalFloorDisplays; i++)
             {
                 Vector3 local = new Vector3(PoliceApparelPolicy.Column(i), .358f, PoliceApparelPolicy.Row(i));
                 Vector3 center = shopRoot.TransformPoint(local);
@@ -1249,16 +1249,16 @@ namespace ItsThePolice
         /// </summary>
         private void DressButtons()
         {
-            Transform source = shopRoot == null ? null : shopRoot.Find(PodiumNames[0]); Renderer material = source == null ? null : source.GetComponent<Renderer>(); if (material == null) return;
+            Transform source = shopRoot == null ? null : shopRoot.Find(PodiumNames[0]); Renderer sourceRenderer = source == null ? null : source.GetComponent<Renderer>(); if (sourceRenderer == null) return;
             MoneyManager money = Manager(MoneyInstance) as MoneyManager;
             PoliceApparelButtonMarker[] buttons = UnityEngine.Object.FindObjectsByType<PoliceApparelButtonMarker>(FindObjectsSortMode.None);
             for (int i = 0; i < buttons.Length; i++)
             {
                 PoliceApparelButtonMarker marked = buttons[i];
                 if (marked == null || marked.gameObject.scene.handle != sceneHandle) continue;
-                foreach (MeshRenderer part in marked.GetComponentsInChildren<MeshRenderer>(true)) if (part.GetComponent<TextMeshPro>() == null) part.sharedMaterial = material.sharedMaterial;
+                foreach (MeshRenderer part in marked.GetComponentsInChildren<MeshRenderer>(true)) if (part.GetComponent<TextMeshPro>() == null) part.sharedMaterial = sourceRenderer.sharedMaterial;
                 InteractableEventTrigger trigger = marked.GetComponent<InteractableEventTrigger>(); if (trigger == null) continue;
-                bool affordable = money != null && money.ticketBalance >= 2;
+                bool affordable = money != null && money.ticketBalance >= PoliceApparelPolicy.RerollPrice;
                 trigger.InteractableName = affordable ? "Reroll shop apparel: 2 tickets" : "Reroll shop apparel: need 2 tickets";
                 trigger.MeetRequirements = affordable;
             }
