@@ -601,12 +601,12 @@ namespace ItsThePolice
             root.transform.SetParent(floor.transform, false);
             root.transform.localPosition = new Vector3(pose.X, pose.Y, pose.Z);
             root.transform.localRotation = Quaternion.Euler(0f, pose.Yaw, 0f);
-            PoliceAtmFixture final = root.AddComponent<PoliceAtmFixture>();
-            final.Key = pose.Key; final.Floor = floor;
-            final.Body = root.AddComponent<BoxCollider>();
-            final.Body.center = new Vector3(0f, 1f, 0f);
-            final.Body.size = new Vector3(1.05f, 2f, 0.7f);
-            final.Body.enabled = false;
+            PoliceAtmFixture created = root.AddComponent<PoliceAtmFixture>();
+            created.Key = pose.Key; created.Floor = floor;
+            created.Body = root.AddComponent<BoxCollider>();
+            created.Body.center = new Vector3(0f, 1f, 0f);
+            created.Body.size = new Vector3(1.05f, 2f, 0.7f);
+            created.Body.enabled = false;
 
             Material black = Material(new Color(0.07f, 0.11f, 0.17f));
             Material glow = Material(new Color(0.2f, 0.75f, 0.86f));
@@ -619,10 +619,10 @@ namespace ItsThePolice
             // The carve matches the body box, and carveOnlyStationary applies it only while the
             // cabinet does not move.
             NavMeshObstacle carve = root.AddComponent<NavMeshObstacle>();
-            carve.shape = NavMeshObstacleShape.Box; carve.center = final.Body.center;
-            carve.size = final.Body.size; carve.carving = true; carve.carveOnlyStationary = true;
+            carve.shape = NavMeshObstacleShape.Box; carve.center = created.Body.center;
+            carve.size = created.Body.size; carve.carving = true; carve.carveOnlyStationary = true;
             carve.enabled = false;
-            fixtures[floor.floorIndex] = final;
+            fixtures[floor.floorIndex] = created;
         }
 
         /// <summary>
@@ -739,7 +739,7 @@ namespace ItsThePolice
 
         internal static Lease PrepareLease(NavMeshManager manager)
         {
-            Scene scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
+            Scene scene = SceneManager.GetActiveScene();
             GameManager game = ChaosBridge.Manager;
             // Acts only for the registered singleton manager, while a server or client is active,
             // in a loaded CasinoScene during play, and only if every reflected member was found.
@@ -766,7 +766,7 @@ namespace ItsThePolice
             LayerMask original = (LayerMask)Mask.GetValue(surface, null);
             // Setting bit 0 adds layer 0, where the Ground collider must sit, to whatever layers
             // were already collected.
-            LayerMask combined = (LayerMask)(((int)original) | 1);
+            LayerMask combined = original | 1;
             Vector3 min = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
             Vector3 max = new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
             // Bits 0, 1 and 2 of i choose min or max on x, y and z, so the eight values visit
