@@ -652,9 +652,9 @@ namespace ItsThePolice {
             var playerProfile = sender.identity.GetComponent<PlayerProfile>();
             paying = true;
             try {
-                var savesMgr = ChaosBridge.NativeSaveManager;
+                var saveManager = ChaosBridge.NativeSaveManager;
                 var fileSlot = save.saveName;
-                var nativeJsonPath = ResolveNativeSavePath(savesMgr, fileSlot);
+                var nativeJsonPath = ResolveNativeSavePath(saveManager, fileSlot);
                 // ResolveNativeSavePath and EnsureDay can throw here, before any claim or credit
                 // exists; the catch then only holds and cancels.
                 var ledgerDay = EnsureDay(loadedDay);
@@ -701,7 +701,7 @@ namespace ItsThePolice {
                 }
 
                 // Persist through native code and confirm the write by readback.
-                savesMgr.SaveGame();
+                saveManager.SaveGame();
                 var readback = ChaosBridge.CurrentNativeSaveData;
                 if (readback == null || readback.saveName != fileSlot ||
                     !Same(readback.GetMoney(), wallet.balance)) {
@@ -905,7 +905,7 @@ namespace ItsThePolice {
         /// exponent, so equal text means bit-identical values.
         /// </summary>
         static string Fingerprint(BigNumber value) {
-            return System.BitConverter.DoubleToInt64Bits(value.Mantissa)
+            return BitConverter.DoubleToInt64Bits(value.Mantissa)
                 .ToString("x16", CultureInfo.InvariantCulture) + ":" +
                 value.Exponent.ToString(CultureInfo.InvariantCulture);
         }
@@ -914,8 +914,8 @@ namespace ItsThePolice {
         /// records values in claims.
         /// </summary>
         static bool Same(BigNumber a, BigNumber b) {
-            return System.BitConverter.DoubleToInt64Bits(a.Mantissa) ==
-                   System.BitConverter.DoubleToInt64Bits(b.Mantissa) &&
+            return BitConverter.DoubleToInt64Bits(a.Mantissa) ==
+                   BitConverter.DoubleToInt64Bits(b.Mantissa) &&
                    a.Exponent == b.Exponent;
         }
 
