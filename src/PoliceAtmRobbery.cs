@@ -1090,7 +1090,7 @@ namespace ItsThePolice {
             var camera = InteractCamera.GetValue(player) as Camera;
             var origin = player.isLocalPlayer && camera != null ?
                 camera.transform : controller.head.transform;
-            float range = Mathf.Clamp((float)InteractRange.GetValue(player) + .35f, .5f, 4f);
+            float range = Mathf.Clamp((float)InteractRange.GetValue(player) + .35f, .5f, PoliceAtmPlacementPolicy.MaximumReach);
             float radius = Mathf.Clamp((float)InteractRadius.GetValue(player), .025f, .35f);
             int mask = (int)(LayerMask)InteractMask.GetValue(player);
             var hits = Physics.SphereCastAll(origin.position, radius,
