@@ -269,8 +269,8 @@ namespace ItsThePolice
         /// </summary>
         private static Button ChoiceButton(RectTransform row, UnityEngine.Events.UnityAction action)
         {
-            Button control = ((Component)row).gameObject.AddComponent<Button>();
-            control.targetGraphic = ((Component)row).GetComponent<Image>();
+            Button control = row.gameObject.AddComponent<Button>();
+            control.targetGraphic = row.GetComponent<Image>();
             ColorBlock colors = control.colors;
             colors.normalColor = Color.white;
             colors.highlightedColor = new Color(.72f, .88f, 1f);
@@ -670,10 +670,10 @@ namespace ItsThePolice
             float cashHeight = TextHeight(cash, 26);
             float y = 62 + cashHeight + 12;
             Position(cash.rectTransform, 20, 62, 480, cashHeight);
-            float h = ArrangeRow(surrenderRow, surrenderLabel, surrenderCost, surrenderOutcome, surrenderReason, surrenderAccent, y);
-            y += h + 12;
-            float b = ArrangeRow(bribeRow, bribeLabel, bribeCost, bribeOutcome, bribeReason, bribeAccent, y);
-            y += b + 12;
+            float surrenderHeight = ArrangeRow(surrenderRow, surrenderLabel, surrenderCost, surrenderOutcome, surrenderReason, surrenderAccent, y);
+            y += surrenderHeight + 12;
+            float bribeHeight = ArrangeRow(bribeRow, bribeLabel, bribeCost, bribeOutcome, bribeReason, bribeAccent, y);
+            y += bribeHeight + 12;
             Position(fightOutcome.rectTransform, 16, 48, 448, 26);
             float fightOutcomeHeight = TextHeight(fightOutcome, 26);
             Position(fightOutcome.rectTransform, 16, 48, 448, fightOutcomeHeight);
