@@ -1209,7 +1209,7 @@ namespace ItsThePolice
                 return message.Incident == 0 && message.Revision == 0 && message.Wire == 0 && message.Socket == 0;
             if (message.Incident == 0 || message.Revision == 0) return false;
             if (message.Kind == PoliceAtmAction.Wire)
-                return message.Wire >= 0 && message.Wire < 3 && message.Socket >= 0 && message.Socket < 3;
+                return message.Wire >= 0 && message.Wire < Core.AtmRobberyDirector.WireCount && message.Socket >= 0 && message.Socket < Core.AtmRobberyDirector.WireCount;
             return (message.Kind == PoliceAtmAction.Cashout || message.Kind == PoliceAtmAction.Cancel
                 || message.Kind == PoliceAtmAction.Bank) && message.Wire == 0 && message.Socket == 0;
         }
@@ -1366,7 +1366,7 @@ namespace ItsThePolice
             if (message.Kind == PolicePresentationKind.Taunt
                 || message.Kind == PolicePresentationKind.Radio)
                 return message.Phrase >= 0
-                    && message.Phrase < (message.Kind == PolicePresentationKind.Taunt ? 8 : 4)
+                    && message.Phrase < (message.Kind == PolicePresentationKind.Taunt ? PoliceSpeech.PhraseCount : PoliceSpeech.RadioPhraseCount)
                     && message.Point.x == 0f && message.Point.y == 0f && message.Point.z == 0f
                     && message.Direction.x == 0f && message.Direction.y == 0f
                     && message.Direction.z == 0f;
@@ -1440,7 +1440,7 @@ namespace ItsThePolice
                 || state.Corpses.Length > 0 && string.IsNullOrEmpty(state.CorpseScope)
                 || state.ApparelShopLayoutReady && state.ApparelShopRootNetId == 0
                 || !ValidUiText(state.Status, 240)
-                || state.PurchasedCosmetics == null || state.PurchasedCosmetics.Length > 66
+                || state.PurchasedCosmetics == null || state.PurchasedCosmetics.Length > PoliceCosmetics.CatalogCapacity
                 || state.RecentClearReason == null || state.RecentClearReason.Length > 32
                 || float.IsNaN(state.RecentClearSeconds)
                 || float.IsInfinity(state.RecentClearSeconds)
@@ -1455,7 +1455,7 @@ namespace ItsThePolice
                     && state.RecentClearReason != "POLICE DEFEATED"
                 || state.RecentClearReason != "" && state.RecentClearPlayer == 0)
                 throw new InvalidDataException("Invalid police state.");
-            if (state.RecentClears == null || state.RecentClears.Length > 6)
+            if (state.RecentClears == null || state.RecentClears.Length > PoliceClearNoticeBook.Maximum)
                 throw new InvalidDataException("Invalid police clear notices.");
             // One clear notice per player, with reasons checked by PoliceClearNoticeBook and
             // timers within 0-4 s.
@@ -1464,7 +1464,7 @@ namespace ItsThePolice
                 if (notice == null || notice.Player == 0 || !cleared.Add(notice.Player)
                     || !PoliceClearNoticeBook.IsReason(notice.Reason)
                     || float.IsNaN(notice.Seconds) || float.IsInfinity(notice.Seconds)
-                    || notice.Seconds < 0f || notice.Seconds > 4f)
+                    || notice.Seconds < 0f || notice.Seconds > PoliceClearNoticeBook.Lifetime)
                     throw new InvalidDataException("Invalid police clear notice.");
             // Duplicate ids are refused as well as unknown ones.
             HashSet<int> catalog = new HashSet<int>();
@@ -1527,7 +1527,7 @@ namespace ItsThePolice
                 if (corpse == null || corpse.NetId == 0 || !corpseActors.Add(corpse.NetId)
                     || actors.Contains(corpse.NetId) || float.IsNaN(corpse.SecondsRemaining)
                     || float.IsInfinity(corpse.SecondsRemaining) || corpse.SecondsRemaining < 0
-                    || corpse.SecondsRemaining > 20.0)
+                    || corpse.SecondsRemaining > Core.CorpseClock.Lifetime)
                     throw new InvalidDataException("Invalid civilian corpse.");
         }
 
