@@ -349,13 +349,13 @@ namespace ItsThePolice
                 NetworkConnectionToClient connection = bridge.Connection(player);
                 PlayerController target = connection == null || connection.identity == null ? null : connection.identity.GetComponent<PlayerController>();
                 PoliceElevatorEntry entry;
-                string phrase;
-                if (!PoliceElevatorSpawn.TryResolve(target, item.OfficerIds, out entry, out phrase))
+                string reason;
+                if (!PoliceElevatorSpawn.TryResolve(target, item.OfficerIds, out entry, out reason))
                 {
-                    // Logs only when the blocking phrase changes, so a wave stuck for many ticks
+                    // Logs only when the blocking reason changes, so a wave stuck for many ticks
                     // logs once per reason.
-                    if (pending.Reason != phrase && log != null) log("Police wave waiting for player " + player + ": " + phrase);
-                    pending.Reason = phrase; continue;
+                    if (pending.Reason != reason && log != null) log("Police wave waiting for player " + player + ": " + reason);
+                    pending.Reason = reason; continue;
                 }
                 var spawned = new List<int>();
                 // entry.Positions is indexed in step with OfficerIds, one position per officer. If
@@ -676,14 +676,14 @@ namespace ItsThePolice
         {
             ulong player;
             if (!Running || !bridge.Player(sender, out player)) return;
-            bool success; string phrase;
-            if (!finance.Resolve(sender, kind, request, quote, out success, out phrase)) { if (request > 0 && (actionNotices.Count < 64 || actionNotices.ContainsKey(player))) actionNotices[player] = new ActionNotice { Sequence = request, Text = finance.FailureHint, Until = Time.unscaledTime + 6.0 }; network.Broadcast(); return; }
+            bool success; string paid;
+            if (!finance.Resolve(sender, kind, request, quote, out success, out paid)) { if (request > 0 && (actionNotices.Count < 64 || actionNotices.ContainsKey(player))) actionNotices[player] = new ActionNotice { Sequence = request, Text = finance.FailureHint, Until = Time.unscaledTime + 6.0 }; network.Broadcast(); return; }
             actionNotices.Remove(player);
             // A surrender suspends the day for bail, just as an arrest does.
             if (kind == PoliceActionKind.Surrender) SuspendForBail();
             ProcessEvents();
-            // The receipt carries finance's success flag and phrase back to the player.
-            network.Receipt(player, kind, request, success, phrase); network.Broadcast();
+            // The receipt carries finance's success flag and paid amount back to the player.
+            network.Receipt(player, kind, request, success, paid); network.Broadcast();
         }
 
         /// <summary>
