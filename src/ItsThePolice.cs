@@ -179,13 +179,13 @@ namespace ItsThePolice
             // 10% of the current target: a quota of $5,000 gives a $500 bribe. The surrender cost
             // is the bail text from the bridge, trimmed to 64 characters.
             var cost = Cost(manager.currentQuota, 0.1);
-            var paid = bridge.BailQuote(player);
-            wanted.SurrenderCost = PoliceNetwork.CleanUiText(paid, 64);
+            var bail = bridge.BailQuote(player);
+            wanted.SurrenderCost = PoliceNetwork.CleanUiText(bail, 64);
             wanted.BribeCost = Format(cost);
             // Resolve rebuilds this key from the same inputs, so any change between offer and
             // acceptance makes it reject.
             wanted.ActionQuote = QuoteKey(player, manager.currentQuota, wanted.SurrenderPercent, wanted.BribeUsed);
-            wanted.CanSurrender = Available && AllowSurrender && director.CanExit(player, PoliceActionKind.Surrender) && !string.IsNullOrEmpty(paid);
+            wanted.CanSurrender = Available && AllowSurrender && director.CanExit(player, PoliceActionKind.Surrender) && !string.IsNullOrEmpty(bail);
             wanted.CanBribe = Available && AllowBribe && director.CanExit(player, PoliceActionKind.Bribe) && CanPay(money.balance, cost);
             // The first matching reason wins: host disabled, then payments held, then missing bail
             // text.
