@@ -694,7 +694,7 @@ namespace ItsThePolice
     /// Snapshot of the whole police state; array and string fields start non-null, so a freshly
     /// constructed view can be iterated without null checks.
     /// </summary>
-    [System.Serializable]
+    [Serializable]
     internal sealed class PoliceView
     {
         public bool Ready;
@@ -727,7 +727,7 @@ namespace ItsThePolice
         public string Reason = "";
     }
 
-    [System.Serializable]
+    [Serializable]
     internal sealed class WantedView
     {
         public ulong Player;
@@ -748,7 +748,7 @@ namespace ItsThePolice
         public string ActionFeedback = "";
     }
 
-    [System.Serializable]
+    [Serializable]
     internal sealed class GuardView
     {
         public int Id;
@@ -758,7 +758,7 @@ namespace ItsThePolice
         public float Yaw;
     }
 
-    [System.Serializable]
+    [Serializable]
     internal sealed class CorpseView
     {
         public uint NetId;
@@ -875,9 +875,9 @@ namespace ItsThePolice
                 foreach (Box box in foreign)
                     if (box.Width > 0.0 && box.Height > 0.0) blockers.Add(box);
             double warningWidth = (expandedWarning ?
-                PoliceHudLayout.WarningWidth : 360.0) * scale;
+                WarningWidth : 360.0) * scale;
             double warningHeight = (expandedWarning ?
-                PoliceHudLayout.WarningHeight : 76.0) * scale;
+                WarningHeight : 76.0) * scale;
             // The warning starts centred horizontally in the safe area on the top row.
             var desired = new Box(safe.X + (safe.Width - warningWidth) / 2.0,
                 top, warningWidth, warningHeight);
