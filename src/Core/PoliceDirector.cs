@@ -525,7 +525,7 @@ namespace ItsThePolice.Core
             return result.ToArray();
         }
 
-        private void SpawnWave(Suspect current, double now) { SpawnWave(current, now, 3); }
+        private void SpawnWave(Suspect current, double now) { SpawnWave(current, now, OfficersPerWave); }
 
         /// <summary>
         /// Replaces any current incident for the player with an external one. It starts with no
@@ -542,7 +542,7 @@ namespace ItsThePolice.Core
                 Incident = ++nextIncidentId,
                 External = true,
                 Warning = false,
-                ExternalWaveSize = 5,
+                ExternalWaveSize = AtmRobberyDirector.NormalOfficers,
                 LastExposedAt = now
             };
             suspect.WaveRandom = DeriveSeed(player, suspect.Incident, 0);
@@ -561,7 +561,7 @@ namespace ItsThePolice.Core
         /// </summary>
         public int[] QueueExternalWave(ulong player, int count, double now)
         {
-            if (!Active || (count != 5 && count != 7) || !AcceptTime(now) ||
+            if (!Active || (count != AtmRobberyDirector.NormalOfficers && count != AtmRobberyDirector.HighHeatOfficers) || !AcceptTime(now) ||
                 !suspects.TryGetValue(player, out Suspect suspect) || !suspect.External ||
                 suspect.Officers.Count != 0 || suspect.Wave >= options.MaximumWavesPerIncident)
                 return new int[0];
@@ -582,7 +582,7 @@ namespace ItsThePolice.Core
         /// </summary>
         private static int WaveSize(Suspect current)
         {
-            return current.External ? Math.Max(5, current.ExternalWaveSize) : OfficersPerWave;
+            return current.External ? Math.Max(AtmRobberyDirector.NormalOfficers, current.ExternalWaveSize) : OfficersPerWave;
         }
 
         /// <summary>
