@@ -29,7 +29,7 @@ namespace ItsThePolice
                 if (player == null)
                 {
                     const int frames = 44100;
-                    const int rate = 22050;
+                    const int rate = PoliceAudioPcm.Rate;
                     float[] wave = new float[frames];
                     double phase = 0;
                     for (int i = 0; i < frames; i++)
