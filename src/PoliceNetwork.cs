@@ -1185,7 +1185,7 @@ namespace ItsThePolice
         /// </summary>
         static bool ValidCosmetic(int id)
         {
-            return id >= PoliceCosmetics.CapId && id <= PoliceCosmetics.UniformId || id >= BonusCosmeticCatalog.FirstId && id <= BonusCosmeticCatalog.LastId;
+            return PoliceCosmetics.IsPoliceId(id) || BonusCosmeticCatalog.IsBonusId(id);
         }
         /// <summary>
         /// Exactly 64 lowercase hex characters; uppercase is refused.
